@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -109,7 +110,52 @@ public sealed partial class MainWindow
             }
         }
 
+        internal void AdjustSelectedCopies(PhotoItem source, int delta)
+        {
+            if (catalog)
+            {
+                source.ZeroedInLayout = false;
+                source.Copies = Math.Max(0, source.Copies + delta);
+                window.RenderPhotoTiles(window.photoSort);
+                return;
+            }
+            window.CommitPhotoZoom();
+            List<PhotoCopy> copies = window.AllCopies().ToList();
+            PhotoCopy? last = copies.LastOrDefault(copy => ReferenceEquals(copy.Source, source));
+            PhotoCopy selected = last ?? panelEntries[source];
+            if (delta < 0)
+            {
+                if (last is null) return;
+                panelEntries[source] = last;
+                copies.Remove(last);
+            }
+            else
+            {
+                PhotoCopy copy = new()
+                {
+                    Source = source, Adjustments = selected.Adjustments, Preview = selected.Preview, Zoom = selected.Zoom, OffsetX = selected.OffsetX, OffsetY = selected.OffsetY, Angle = selected.Angle, Fill = selected.Fill
+                };
+                copies.Insert(last is null ? copies.Count : copies.IndexOf(last) + 1, copy);
+            }
+            foreach (PhotoItem photo in window.photos) photo.Copies = copies.Count(copy => ReferenceEquals(copy.Source, photo));
+            source.ZeroedInLayout = source.Copies == 0;
+            window.UpdateLayoutCopies(copies);
+            window.layoutSurface.Selected = null;
+            window.UpdatePhotoFields();
+            window.status.Text = $"{copies.Count} фото · {window.sheets.Count} листов";
+        }
+
         internal bool IsStale(PhotoItem photo) =>
             !window.photos.Contains(photo) || catalog && !photo.IsInCatalogSelection;
+    }
+
+    private sealed class bg
+    {
+        public bf tq = null!;
+        public PhotoItem source = null!;
+
+        internal void tt() => tq.AdjustSelectedCopies(source, -1);
+
+        internal void tu() => tq.AdjustSelectedCopies(source, 1);
     }
 }

@@ -17,8 +17,6 @@ namespace PhotoAtelier;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed record PhotoRow(PhotoItem[]? Photos, string? MessageText, int Columns);
-
     public sealed class PhotoRowElement : StackPanel
     {
         public PhotoRowElement()

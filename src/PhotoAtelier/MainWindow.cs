@@ -101,13 +101,14 @@ public sealed partial class MainWindow : Window
 
     private Border CreateSelectedPhotosPanel(bool catalog = false)
     {
-        bool expanded = catalog ? catalogSelectedPhotosExpanded : selectedPhotosExpanded;
-        var panelEntries = catalog ? catalogPhotoEntries : layoutPhotoEntries;
-        bool panelTransition = false;
-        int transitionVersion = 0;
-        StackPanel cards = new() { Orientation = Orientation.Vertical, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 0, 0, 6) };
-        ScrollViewer scroll = new() { Content = cards, Margin = new Thickness(6, 0, 6, 6), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        UiMotion.SmoothScroll(scroll, false, false);
+        bf state = new() { catalog = catalog, window = this };
+        state.expanded = catalog ? catalogSelectedPhotosExpanded : selectedPhotosExpanded;
+        state.panelEntries = catalog ? catalogPhotoEntries : layoutPhotoEntries;
+        state.panelTransition = false;
+        state.transitionVersion = 0;
+        state.cards = new StackPanel { Orientation = Orientation.Vertical, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 0, 0, 6) };
+        state.scroll = new ScrollViewer { Content = state.cards, Margin = new Thickness(6, 0, 6, 6), HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        UiMotion.SmoothScroll(state.scroll, false, false);
         Grid grid = new();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -122,79 +123,35 @@ public sealed partial class MainWindow : Window
         toggle.Tag = "disclosure";
         toggle.Background = AppTheme.PanelBackground;
         AutomationProperties.SetName(toggle, "Выбранные фотографии");
+        state.toggle = toggle;
         grid.Children.Add(toggle);
-        Grid.SetColumn(scroll, 1);
-        grid.Children.Add(scroll);
+        Grid.SetColumn(state.scroll, 1);
+        grid.Children.Add(state.scroll);
         Border panel = AppTheme.Surface(grid);
-        panel.Width = expanded ? 200 : 36;
+        panel.Width = state.expanded ? 200 : 36;
         panel.Margin = new Thickness(10, 0, 0, 0);
-
-        void Refresh()
-        {
-            List<PhotoCopy> entries = panelEntries.Values.GroupBy(entry => entry.SourcePath, StringComparer.OrdinalIgnoreCase).Select(group => group.First()).OrderByDescending(entry => entry.SortKey).ToList();
-            cards.Children.Clear();
-            if (entries.Count == 0)
-            {
-                cards.Children.Add(AppTheme.Hint("Нет выбранных фотографий"));
-                scroll.ScrollToHorizontalOffset(0);
-                scroll.ScrollToVerticalOffset(0);
-                return;
-            }
-
-            scroll.ScrollToHorizontalOffset(0);
-            scroll.ScrollToVerticalOffset(0);
-            foreach (PhotoCopy entry in entries)
-            {
-                Image thumb = PhotoThumbnailCache.Image(entry.SourcePath);
-                Border preview = new() { Width = 66, Height = 66, Background = Brushes.Black, ClipToBounds = true, Child = thumb };
-                Grid overlay = new();
-                overlay.Children.Add(preview);
-                Action close = () =>
-                {
-                    panelEntries.Remove(entry.Source);
-                    if (catalog) entry.Source.CatalogSelected = false; else entry.Source.Selected = false;
-                    Refresh();
-                    if (catalog) UpdateSelectionSummary();
-                    else if (content.Content is ScrollViewer browser && browser.Content is ListBox list && list.ItemsSource is IEnumerable<PhotoItem> source) Show(source, sortComboBox?.SelectedIndex ?? 0);
-                };
-                Border close_surface = new() { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = new SolidColorBrush(Color.FromArgb(176, 44, 49, 55)), Child = new LucideIcon("x", 12), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(-4, -4, 0, 0), Opacity = .88, Cursor = Cursors.Hand };
-                close_surface.MouseLeftButtonUp += (_, e) => { e.Handled = true; close(); };
-                overlay.Children.Add(close_surface);
-                StackPanel card = new();
-                card.Children.Add(overlay);
-                card.Children.Add(new TextBlock { Text = entry.FileName, ToolTip = entry.FileName, Foreground = AppTheme.TextSecondary, FontSize = 10.5, TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Padding = new Thickness(2, 5, 2, 0) });
-                Border frame = new() { Width = 84, Height = 94, Margin = new Thickness(3), Background = AppTheme.PanelRaised, CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 6, 6, 2), ToolTip = entry.FileName + "\n" + entry.SourcePath, Cursor = Cursors.Hand, Child = card };
-                frame.MouseLeftButtonUp += (_, _) =>
-                {
-                    if (entry == editingPhoto) return;
-                    frame.IsEnabled = false;
-                    status.Text = $"Открываю {entry.FileName}…";
-                    Dispatcher.BeginInvoke(() => { try { showingOriginal = true; editingPhoto = null; ShowColorScreen(entry); } catch (Exception ex) { Notify(entry.FileName + ": " + ex.Message); } }, DispatcherPriority.Background);
-                };
-                cards.Children.Add(frame);
-            }
-        }
+        state.panel = panel;
 
         toggle.Click += (_, _) =>
         {
-            panelTransition = true;
-            expanded = !expanded;
-            if (catalog) catalogSelectedPhotosExpanded = expanded; else selectedPhotosExpanded = expanded;
-            panel.Width = expanded ? 200 : 36;
-            transitionVersion++;
-            if (expanded) Refresh();
-            panelTransition = false;
+            state.panelTransition = true;
+            state.expanded = !state.expanded;
+            if (catalog) catalogSelectedPhotosExpanded = state.expanded; else selectedPhotosExpanded = state.expanded;
+            panel.Width = state.expanded ? 200 : 36;
+            state.transitionVersion++;
+            state.panelTransition = false;
+            state.Render();
         };
         panel.SizeChanged += (_, _) =>
         {
-            if (panelTransition) return;
-            double w = scroll.ViewportWidth;
-            if (w <= 0 || Math.Abs(cards.Width - w) < .5) return;
-            transitionVersion++;
-            cards.Width = w;
+            if (state.panelTransition) return;
+            double w = state.scroll.ViewportWidth;
+            if (w <= 0 || Math.Abs(state.cards.Width - w) < .5) return;
+            state.transitionVersion++;
+            state.cards.Width = w;
         };
-        if (catalog) refreshCatalogSelectedPhotosPanel = Refresh; else refreshSelectedPhotosPanel = Refresh;
-        Refresh();
+        if (catalog) refreshCatalogSelectedPhotosPanel = state.Render; else refreshSelectedPhotosPanel = state.Render;
+        state.Render();
         return panel;
     }
 

@@ -6,3 +6,4 @@ sealed record LicenseClaims(
     string LicenseId, long IssuedAt, long? ExpiresAt = null, long? TrialStartedAt = null,
     long? TrialEndsAt = null, string? Reason = null);
 sealed record LicenseStatus(bool CanUse, bool IsPaid, bool HasTrial, string Title, string Detail);
+sealed record SignedLicense(string Payload, string Signature);
