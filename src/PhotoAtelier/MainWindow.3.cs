@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
         };
         status.Text = $"{AllCopies().Count()} фото · {sheets.Count} листов";
     }
-    private void ClampPhotoOffset(FrameCell cell, PhotoCopy photo)
+    internal void ClampPhotoOffset(FrameCell cell, PhotoCopy photo)
     {
         var w = (double)photo.Source.Thumbnail.PixelWidth;
         var h = (double)photo.Source.Thumbnail.PixelHeight;
