@@ -511,4 +511,50 @@ public sealed partial class MainWindow : Window
             Dispatcher.InvokeAsync(() => license.InvalidateTrialSession());
         }
     }
+
+    private void UpdateLicenseUi()
+    {
+        if (licenseButton is null) return;
+        LicenseStatus state = license.Status;
+        string text = state.Title;
+        if (state.CanUse && state.HasTrial && license.TrialEndsAt is DateTimeOffset trialEnd)
+        {
+            TimeSpan left = trialEnd - DateTimeOffset.Now;
+            if (left < TimeSpan.Zero) left = TimeSpan.Zero;
+            text = left.TotalDays >= 1
+                ? $"Пробный период: {(int)left.TotalDays} д {left.Hours} ч"
+                : $"Пробный период: {left.Hours} ч {left.Minutes} мин";
+        }
+        licenseButton.Content = text;
+        licenseButton.ToolTip = state.Detail;
+    }
+
+    private void ShowLicenseWindow()
+    {
+        if (licenseWindow is not null)
+        {
+            if (licenseWindow.WindowState == WindowState.Minimized) licenseWindow.WindowState = WindowState.Normal;
+            licenseWindow.Activate();
+            return;
+        }
+
+        licenseWindow = new LicenseWindow(license) { Owner = this };
+        licenseWindow.Closed += (_, _) => licenseWindow = null!;
+        licenseWindow.Show();
+    }
+
+    private bool CheckFeatureAccess()
+    {
+        LicenseStatus state = license.Status;
+        if (state.CanUse) return true;
+        Notify("Нужна лицензия: " + state.Detail);
+        ShowLicenseWindow();
+        return false;
+    }
+
+    private void RequireOutputLicense()
+    {
+        LicenseStatus state = license.Status;
+        if (!state.CanUse) throw new InvalidOperationException("Нужна лицензия: " + state.Detail);
+    }
 }
