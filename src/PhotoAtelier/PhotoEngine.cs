@@ -320,18 +320,7 @@ public static class PhotoEngine
     public static void DrawPage(DrawingContext dc, Size pageSize, BitmapSource? image, Placement p, bool guides)
     {
         dc.DrawRectangle(Brushes.White, null, new Rect(pageSize));
-        Rect frame = FrameRect(p);
-        if (image is not null)
-        {
-            double a = frame.Width / image.PixelWidth, b = frame.Height / image.PixelHeight;
-            double scale = (p.Fill ? Math.Max(a, b) : Math.Min(a, b)) * p.Zoom;
-            double width = image.PixelWidth * scale, height = image.PixelHeight * scale;
-            dc.PushClip(FrameGeometry(p));
-            dc.PushTransform(new TranslateTransform(frame.X + frame.Width / 2 + p.OffsetX * DipPerMm, frame.Y + frame.Height / 2 + p.OffsetY * DipPerMm));
-            dc.PushTransform(new RotateTransform(p.Angle));
-            dc.DrawImage(image, new Rect(-width / 2, -height / 2, width, height));
-            dc.Pop(); dc.Pop(); dc.Pop();
-        }
+        if (image is not null) SheetDrawing.DrawPhoto(dc, image, p);
         if (guides)
             dc.DrawGeometry(null, new Pen(new SolidColorBrush(Color.FromRgb(61, 155, 210)), .8), FrameGeometry(p));
     }
