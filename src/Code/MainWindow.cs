@@ -570,14 +570,44 @@ public sealed partial class MainWindow : Window
                 }
                 border.Background = AppTheme.SurfaceMuted;
                 border.BorderBrush = AppTheme.SurfaceMuted;
+                RenderPhotoTiles(photoSort);
             }
             else
             {
                 ToggleSelection(photo);
             }
         };
+        border.MouseRightButtonUp += (_, args) =>
+        {
+            args.Handled = true;
+            ShowPhotoContextMenu(photo, border);
+        };
         UpdateTileSelection(border, photo);
         return border;
+    }
+
+    private void ToggleSelection(PhotoItem photo)
+    {
+        photo.Selected = !photo.Selected;
+        RenderPhotoTiles(photoSort);
+    }
+
+    private static void UpdateTileSelection(Border border, PhotoItem photo)
+    {
+        border.Background = photo.Selected ? AppTheme.RaisedBackground : AppTheme.SurfaceMuted;
+        border.BorderBrush = photo.Selected ? AppTheme.Accent : AppTheme.SurfaceMuted;
+    }
+
+    private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var current = child; current != null; current = VisualTreeHelper.GetParent(current))
+        {
+            if (current is T match)
+            {
+                return match;
+            }
+        }
+        return null;
     }
 
     private void UpdateSelectionStatus()
@@ -611,6 +641,20 @@ public sealed partial class MainWindow : Window
         status.Text = $"{photos.Count} файлов · Выбрано: {copies}";
     }
 
+    private int selectedPhotoCount => photos.Count(photo => photo.Copies > 0);
+
+    private void UpdateNextButton(int copies)
+    {
+        photoNextButton.Tag = copies > 0 ? "primary" : null;
+        photoNextButton.ToolTip = copies > 0 ? $"К макету · Экземпляров: {copies}" : "Выберите хотя бы одно фото";
+    }
+
+    private async Task BeginLayoutExportAsync()
+    {
+        await EnsureSelectedPreviewsAsync();
+        BuildSheets();
+    }
+
     private async Task EnsureSelectedPreviewsAsync()
     {
         var selected = photos.Where(photo => photo.Copies > 0 && !photo.FullPreviewLoaded).ToList();
@@ -639,6 +683,28 @@ public sealed partial class MainWindow : Window
         photo.FullPreviewLoaded = true;
     }
 
+    private async void LoadPreview(System.Windows.Controls.Image image, PhotoItem photo)
+    {
+        image.Tag = photo;
+        if (!photo.FullPreviewLoaded)
+        {
+            image.Source = photo.CatalogThumbnail;
+            try
+            {
+                await EnsurePreviewLoadedAsync(photo);
+            }
+            catch (Exception ex)
+            {
+                Notify("Не удалось загрузить фото \"" + photo.FileName + "\":\n" + ex.Message);
+                return;
+            }
+        }
+        if (ReferenceEquals(image.Tag, photo))
+        {
+            image.Source = photo.Thumbnail;
+        }
+    }
+
     private async Task ShowPhotoViewerAsync(PhotoItem selected)
     {
         var viewer = await CreatePhotoViewerAsync(selected);
@@ -648,5 +714,50 @@ public sealed partial class MainWindow : Window
         }
         viewer.ShowDialog();
         RenderPhotoTiles(photoSort);
+    }
+
+    private async Task DeleteSelectedPhotosAsync(IReadOnlyCollection<PhotoItem> photos)
+    {
+        if (photos.Count == 0)
+        {
+            return;
+        }
+        var question = photos.Count == 1
+            ? "Удалить файл \"" + photos.First().FileName + "\"?\n\nФайл будет перемещен в корзину."
+            : $"Удалить выбранные фотографии ({photos.Count})?\n\nФайлы будут перемещены в корзину.";
+        if (MessageBox.Show(question, "Удаление фотографии", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+        var deleted = new List<PhotoItem>();
+        Exception? error = null;
+        foreach (var photo in photos)
+        {
+            try
+            {
+                await Task.Run(() => FileSystem.DeleteFile(photo.Path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin));
+                deleted.Add(photo);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+                break;
+            }
+        }
+        foreach (var photo in deleted)
+        {
+            this.photos.Remove(photo);
+            catalogPhotoEntries.Remove(photo);
+        }
+        if (deleted.Count > 0)
+        {
+            RenderPhotoTiles(photoSort);
+        }
+        if (error != null)
+        {
+            Notify("Не удалось удалить файл:\n" + error.Message);
+            return;
+        }
+        status.Text = deleted.Count == 1 ? "Фотография удалена" : $"Удалено фотографий: {deleted.Count}";
     }
 }

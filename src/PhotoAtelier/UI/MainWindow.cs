@@ -11,6 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace PhotoAtelier;
@@ -284,12 +285,58 @@ public sealed partial class MainWindow
                     AssignAtMouse(9);
                     e.Handled = true;
                     break;
+                case Key.F5:
+                    _ = RunActionAsync("Обновить (F5)", RefreshPhotosAsync);
+                    e.Handled = true;
+                    break;
             }
         };
         mainGrid.Focusable = true;
         mainGrid.Focus();
 
         RenderPhotoTiles(photoSort);
+
+        void OnScrollReady(object sender, RoutedEventArgs e)
+        {
+            ScrollViewer? scrollViewer = UiMotion.FindScrollViewer(currentTiles);
+            if (scrollViewer is null)
+            {
+                return;
+            }
+
+            scrollViewer.ScrollToVerticalOffset(galleryScrollOffset);
+            if (scrollSubscribed)
+            {
+                return;
+            }
+
+            scrollSubscribed = true;
+            scrollViewer.ScrollChanged += (_, _) =>
+            {
+                if (photoTiles == currentTiles)
+                {
+                    galleryScrollOffset = scrollViewer.VerticalOffset;
+                }
+            };
+        }
+
+        void ScheduleTileResize()
+        {
+            if (resizeQueued)
+            {
+                return;
+            }
+
+            resizeQueued = true;
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+            {
+                resizeQueued = false;
+                if (photoTiles == currentTiles && GetPhotoColumns() != photoColumns)
+                {
+                    RenderPhotoTiles(photoSort);
+                }
+            }));
+        }
     }
 
     private async Task OpenFolderAsync()
@@ -374,7 +421,8 @@ public sealed partial class MainWindow
                     FileSize = old.FileSize,
                     LastWriteUtc = old.LastWriteUtc,
                     Copies = old.Copies,
-                    ZeroedInLayout = old.ZeroedInLayout
+                    ZeroedInLayout = old.ZeroedInLayout,
+                    CopiesChanged = _ => RenderPhotoTiles(photoSort)
                 });
                 reused++;
             }
@@ -421,7 +469,8 @@ public sealed partial class MainWindow
                             FullPreviewLoaded = true,
                             FileSize = info.Length,
                             LastWriteUtc = info.LastWriteTimeUtc,
-                            Copies = 0
+                            Copies = 0,
+                            CopiesChanged = _ => RenderPhotoTiles(photoSort)
                         });
                         if (photoTiles is null)
                         {
@@ -474,6 +523,52 @@ public sealed partial class MainWindow
 
         RenderPhotoTiles(photoSort);
         status.Text = "Выбор снят";
+    }
+
+    private void TogglePhotoAtMouse()
+    {
+        PhotoItem? photo = PhotoAtMouse();
+        photo?.SetCopies(photo.Copies > 0 ? 0 : 1);
+    }
+
+    private void RemoveAtMouse()
+    {
+        PhotoAtMouse()?.SetCopies(0);
+    }
+
+    private void AssignAtMouse(int copies)
+    {
+        PhotoItem? photo = PhotoAtMouse();
+        if (photo is null)
+        {
+            return;
+        }
+
+        foreach (PhotoItem target in photo.Selected ? photos.Where(item => item.Selected).ToList() : [photo])
+        {
+            target.SetCopies(copies);
+        }
+    }
+
+    private PhotoItem? PhotoAtMouse()
+    {
+        if (photoTiles is null)
+        {
+            return null;
+        }
+
+        DependencyObject? hit = VisualTreeHelper.HitTest(photoTiles, Mouse.GetPosition(photoTiles))?.VisualHit;
+        for (Border? card = hit is null ? null : FindParent<Border>(hit);
+            card is not null;
+            card = VisualTreeHelper.GetParent(card) is { } parent ? FindParent<Border>(parent) : null)
+        {
+            if (card.Tag is PhotoItem photo)
+            {
+                return photo;
+            }
+        }
+
+        return null;
     }
 
     private IEnumerable<PhotoItem> OrderedPhotos()
