@@ -126,6 +126,207 @@ public sealed partial class MainWindow : Window
         photo.Preview = style;
     }
 
+    private void ShowColorScreen(PhotoCopy photo)
+    {
+        LeaveColorScreen();
+        SetWorkspaceHeader("Макет");
+        Grid screen = ScreenWithBottomButton("Цветокоррекция", out StackPanel settings, out ContentControl preview, "Применить ко всем", ApplyToAllAsync, 320);
+
+        settings.Children.Add(Text(photo.Source.FileName));
+        colorSliders.Clear();
+        colorInputs.Clear();
+        (string Key, string Label)[] adjustments =
+        {
+            ("Exposure", "Экспозиция"),
+            ("Contrast", "Контраст"),
+            ("Highlights", "Света"),
+            ("Shadows", "Тени"),
+            ("Whites", "Белые"),
+            ("Blacks", "Чёрные"),
+            ("Temperature", "Температура"),
+            ("Tint", "Оттенок"),
+            ("Vibrance", "Красочность"),
+            ("Saturation", "Насыщенность"),
+            ("Sharpness", "Резкость")
+        };
+        foreach ((string key, string label) in adjustments)
+        {
+            Slider slider = new() { Minimum = -100, Maximum = 100, Value = 0, SmallChange = 1, LargeChange = 10, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 8, 0) };
+            TextBox input = Input("0");
+            input.Margin = new Thickness(0);
+            input.VerticalAlignment = VerticalAlignment.Center;
+            SliderInput handlers = new() { input = input, slider = slider, window = this, defaultValue = 0, min = slider.Minimum, max = slider.Maximum };
+            slider.ValueChanged += handlers.OnValueChanged;
+            slider.PreviewMouseLeftButtonDown += handlers.OnMouseDown;
+            slider.PreviewMouseWheel += handlers.OnMouseWheel;
+            input.KeyDown += handlers.OnKeyDown;
+            input.LostFocus += handlers.OnLostFocus;
+            slider.ToolTip = "Двойной щелчок по ползунку — сброс к 0";
+            AutomationProperties.SetName(slider, label);
+            AutomationProperties.SetName(input, label + ", значение");
+            colorSliders[key] = slider;
+            colorInputs[key] = input;
+
+            Grid row = new() { Margin = new Thickness(0, 0, 0, 6) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
+            row.ColumnDefinitions.Add(new ColumnDefinition());
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            TextBlock caption = Text(label);
+            caption.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(caption);
+            Grid.SetColumn(slider, 1);
+            row.Children.Add(slider);
+            Grid.SetColumn(input, 2);
+            row.Children.Add(input);
+            settings.Children.Add(row);
+        }
+
+        editingPhoto = photo;
+        colorScreenOpen = true;
+        SetColorControls(photo.Adjustments);
+
+        settings.Children.Add(Divider());
+        settings.Children.Add(SectionLabel("ПРЕСЕТЫ"));
+        ComboBox presets = new() { Margin = new Thickness(0, 0, 0, 6) };
+        AutomationProperties.SetName(presets, "Сохранённые пресеты");
+        FillPresets();
+        settings.Children.Add(presets);
+        Button applyPreset = AsyncButton("Применить пресет", ApplyPresetAsync);
+        applyPreset.Margin = new Thickness(0, 0, 0, 10);
+        settings.Children.Add(applyPreset);
+        TextBox presetName = Input("");
+        AddField(settings, "Название пресета", presetName);
+        settings.Children.Add(AsyncButton("Сохранить пресет", SavePresetAsync));
+
+        Detach(colorImage);
+        ShowColorImage();
+        Grid previewGrid = new();
+        previewGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        previewGrid.RowDefinitions.Add(new RowDefinition());
+        WrapPanel tools = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 12, 12, 0) };
+        Button back = Button("← Назад", ShowLayout);
+        Button original = null!;
+        original = Button(showingOriginal ? "Показать результат" : "Показать оригинал", () =>
+        {
+            showingOriginal = !showingOriginal;
+            original.Content = showingOriginal ? "Показать результат" : "Показать оригинал";
+            ShowColorImage();
+        });
+        Button reset = AsyncButton("Сброс…", async () =>
+        {
+            if (MessageBox.Show(this, "Сбросить все настройки цветокоррекции этой фотографии?", "Сброс", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            SetColorControls(new Adjustments());
+            status.Text = "Цветокоррекция сброшена";
+            await UpdateColorAsync();
+        });
+        Button copy = Button("Скопировать", () =>
+        {
+            copiedStyle = ReadColor();
+            status.Text = "Цветокоррекция скопирована";
+        });
+        Button paste = AsyncButton("Вставить", async () =>
+        {
+            if (copiedStyle is null)
+            {
+                status.Text = "Сначала скопируй цветокоррекцию";
+                return;
+            }
+            SetColorControls(copiedStyle);
+            status.Text = "Цветокоррекция вставлена";
+            await UpdateColorAsync();
+        });
+        foreach (Button button in new[] { back, original, reset, copy, paste })
+        {
+            button.Margin = new Thickness(0, 0, 6, 6);
+            tools.Children.Add(button);
+        }
+        previewGrid.Children.Add(tools);
+        Grid.SetRow(colorImage, 1);
+        previewGrid.Children.Add(colorImage);
+        preview.Content = previewGrid;
+
+        content.Content = screen;
+        status.Text = "Цветокоррекция: " + photo.Source.FileName;
+
+        void ShowColorImage() => colorImage.Source = showingOriginal ? photo.Source.Thumbnail : photo.Preview ?? photo.Source.Thumbnail;
+
+        void FillPresets() => presets.ItemsSource = Directory.GetFiles(PresetsDirectory, "*.json")
+            .Select(path => Path.GetFileNameWithoutExtension(path))
+            .OrderBy(name => name, PhotoNameComparer)
+            .ToList();
+
+        async Task ApplyToAllAsync()
+        {
+            Adjustments current = ReadColor();
+            List<PhotoCopy> copies = AllCopies().ToList();
+            int done = 0;
+            foreach (PhotoCopy item in copies)
+            {
+                done++;
+                status.Text = $"Применение цветокоррекции: {done}/{copies.Count}";
+                await SetStyleAsync(item, current);
+                await Dispatcher.Yield(DispatcherPriority.Background);
+            }
+
+            if (colorScreenOpen && editingPhoto == photo) ShowColorImage();
+            layoutSurface.InvalidateVisual();
+            status.Text = $"Цветокоррекция применена к {copies.Count} фото";
+        }
+
+        async Task ApplyPresetAsync()
+        {
+            if (presets.SelectedItem is not string name)
+            {
+                status.Text = "Выбери пресет в списке";
+                return;
+            }
+            string json = await File.ReadAllTextAsync(Path.Combine(PresetsDirectory, name + ".json"));
+            Adjustments? preset = JsonSerializer.Deserialize<Adjustments>(json);
+            if (preset is null || !preset.IsValid) throw new InvalidOperationException("Пресет «" + name + "» повреждён.");
+            SetColorControls(preset);
+            status.Text = "Применён пресет «" + name + "»";
+            await UpdateColorAsync();
+        }
+
+        async Task SavePresetAsync()
+        {
+            string name = presetName.Text.Trim();
+            if (name.Length == 0) throw new InvalidOperationException("Введи название пресета.");
+            if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidOperationException("Название пресета содержит недопустимые символы.");
+            string json = JsonSerializer.Serialize(ReadColor(), new JsonSerializerOptions { WriteIndented = true });
+            await File.WriteAllTextAsync(Path.Combine(PresetsDirectory, name + ".json"), json);
+            FillPresets();
+            presets.SelectedItem = name;
+            status.Text = "Пресет «" + name + "» сохранён";
+        }
+    }
+
+    private void LeaveColorScreen()
+    {
+        if (!colorScreenOpen || editingPhoto is null) return;
+        CommitColorInputs();
+        PhotoCopy photo = editingPhoto;
+        Adjustments settings = photo.Adjustments;
+        colorScreenOpen = false;
+        editingPhoto = null!;
+        colorRequest++;
+        layoutSurface.InvalidateVisual();
+        if (photo.Preview is null && settings == new Adjustments()) return;
+        _ = FinishPreviewAsync();
+
+        async Task FinishPreviewAsync()
+        {
+            try
+            {
+                BitmapSource processed = await ProcessColorPreviewAsync(photo.Source.Thumbnail, settings);
+                if (photo.Adjustments != settings) return;
+                photo.Preview = processed;
+                layoutSurface.InvalidateVisual();
+            }
+            catch (Exception error) { status.Text = "Ошибка предпросмотра: " + error.Message; }
+        }
+    }
+
     private async Task ExportAdjustedPhotosAsync()
     {
         if (!CheckFeatureAccess()) return;
