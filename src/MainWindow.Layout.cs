@@ -12,6 +12,13 @@ public sealed partial class MainWindow
 {
     private sealed partial class an
     {
+        public MainWindow qg = null!;
+        public bool rotateAllMode;
+        public Button singlePhoto = null!;
+        public Button wholeSheet = null!;
+        public double horizontalOffset;
+        public double verticalOffset;
+
         internal void RotateLeft()
         {
             if (rotateAllMode && qg.currentSheet != null)

@@ -1,14 +1,236 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
 
 namespace PhotoAtelier;
 
 public sealed partial class MainWindow
 {
+    private sealed record TemplateIndex(List<string> Order, List<string> DeletedBuiltIns);
+
+    private void LoadTemplates()
+    {
+        List<string> problems = new();
+        TemplateIndex? index = null;
+        string indexPath = Path.Combine(dataDirectory, "templates.json");
+        try
+        {
+            if (File.Exists(indexPath)) index = JsonSerializer.Deserialize<TemplateIndex>(File.ReadAllText(indexPath));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            problems.Add("templates.json: " + ex.Message);
+        }
+        if (index?.DeletedBuiltIns != null) deletedBuiltInTemplates.UnionWith(index.DeletedBuiltIns);
+
+        List<FrameTemplate> loaded = new();
+        string folder = Path.Combine(dataDirectory, "Templates");
+        string[] files = Array.Empty<string>();
+        try
+        {
+            if (Directory.Exists(folder)) files = Directory.GetFiles(folder, "*.json");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            problems.Add(folder + ": " + ex.Message);
+        }
+        foreach (string file in files.OrderBy(path => Path.GetFileName(path), PhotoNameComparer))
+        {
+            try
+            {
+                TemplateData? data = JsonSerializer.Deserialize<TemplateData>(File.ReadAllText(file));
+                if (data == null || string.IsNullOrWhiteSpace(data.Name) || data.Cells == null || data.Cells.Count == 0 ||
+                    data.Cells.Any(cell => cell == null || cell.Width <= 0 || cell.Height <= 0))
+                    throw new InvalidDataException("нет ячеек или неверный размер ячейки.");
+                if (loaded.Any(template => string.Equals(template.Name, data.Name, StringComparison.OrdinalIgnoreCase)))
+                    throw new InvalidDataException("рамка «" + data.Name + "» уже загружена.");
+                loaded.Add(new FrameTemplate
+                {
+                    Name = data.Name,
+                    Landscape = data.Landscape,
+                    Cells = data.Cells.Select(cell => new FrameCell { X = cell.X, Y = cell.Y, Width = cell.Width, Height = cell.Height, IsRound = cell.IsRound }).ToList()
+                });
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
+            {
+                problems.Add(Path.GetFileName(file) + ": " + ex.Message);
+            }
+        }
+
+        foreach (string name in index?.Order ?? new List<string>())
+        {
+            FrameTemplate? template = loaded.FirstOrDefault(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (template == null) continue;
+            templates.Add(template);
+            loaded.Remove(template);
+        }
+        templates.AddRange(loaded);
+
+        if (problems.Count == 0) return;
+        string message = "Не удалось прочитать рамки:\n" + string.Join("\n", problems);
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => Notify(message)));
+    }
+
+    private void SaveTemplates()
+    {
+        string folder = Path.Combine(dataDirectory, "Templates");
+        Directory.CreateDirectory(folder);
+        JsonSerializerOptions options = new() { WriteIndented = true };
+        foreach (FrameTemplate template in templates)
+        {
+            TemplateData data = new(template.Name, template.Landscape,
+                template.Cells.Select(cell => new CellData(cell.X, cell.Y, cell.Width, cell.Height, cell.IsRound)).ToList());
+            File.WriteAllText(Path.Combine(folder, template.Name + ".json"), JsonSerializer.Serialize(data, options));
+        }
+        TemplateIndex index = new(templates.Select(template => template.Name).ToList(), deletedBuiltInTemplates.ToList());
+        File.WriteAllText(Path.Combine(dataDirectory, "templates.json"), JsonSerializer.Serialize(index, options));
+    }
+
+    private void ShowFrameActionsMenu()
+    {
+        TemplateMenu actions = new()
+        {
+            menu = new ContextMenu
+            {
+                Background = AppTheme.PanelBackground,
+                BorderBrush = AppTheme.PanelBorder,
+                BorderThickness = new Thickness(1),
+                Foreground = AppTheme.TextPrimary,
+                MinWidth = 200,
+                PlacementTarget = frameActionsButton,
+                Placement = PlacementMode.Top
+            },
+            window = this
+        };
+        actions.AddItem("Создать рамку", "plus", actions.CreateNew);
+        actions.AddItem("Изменить рамку", "pencil", actions.EditActive, activeTemplate != null);
+        actions.AddItem("Удалить рамку", "trash-2", actions.DeleteActive, activeTemplate != null);
+        actions.menu.IsOpen = true;
+    }
+
+    private void ShowConstructor()
+    {
+        SetWorkspaceHeader("Макет");
+        ConstructorView view = new() { window = this };
+        Grid screen = ScreenWithBottomButton("Конструктор рамки", out StackPanel settings, out ContentControl preview,
+            "Создать и применить", view.SaveAsync, 280, "Отмена", () =>
+            {
+                ShowLayout();
+                return Task.CompletedTask;
+            });
+
+        AddField(settings, "Название рамки", templateName);
+        settings.Children.Add(SectionLabel("ЛИСТ"));
+        RadioButton portrait = new() { Content = "Книжная", IsChecked = !draft.Landscape, Foreground = AppTheme.TextPrimary, Margin = new Thickness(0, 0, 16, 0) };
+        RadioButton landscape = new() { Content = "Альбомная", IsChecked = draft.Landscape, Foreground = AppTheme.TextPrimary };
+        portrait.Checked += view.OnPortraitChecked;
+        landscape.Checked += view.OnLandscapeChecked;
+        StackPanel orientation = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 8) };
+        orientation.Children.Add(portrait);
+        orientation.Children.Add(landscape);
+        settings.Children.Add(orientation);
+
+        settings.Children.Add(SectionLabel("ЯЧЕЙКА"));
+        AddField(settings, "Форма", cellShape);
+        view.rectangularFields = new StackPanel();
+        AddField(view.rectangularFields, "Ширина, мм", cellWidth);
+        AddField(view.rectangularFields, "Высота, мм", cellHeight);
+        settings.Children.Add(view.rectangularFields);
+        view.roundFields = new StackPanel();
+        AddField(view.roundFields, "Диаметр, мм", cellDiameter);
+        settings.Children.Add(view.roundFields);
+        AddField(settings, "X, мм", cellX);
+        AddField(settings, "Y, мм", cellY);
+        view.shapeChanged = view.OnShapeChanged;
+        cellShape.SelectionChanged += view.shapeChanged;
+        view.UpdateShapeFields();
+
+        foreach (Button button in new[]
+        {
+            Button("+ Добавить", AddCell),
+            Button("Изменить выбранную", ChangeSelectedCell),
+            Button("Удалить выбранную", view.DeleteSelectedCell),
+            Button("Очистить", view.ClearCells)
+        })
+        {
+            button.Margin = new Thickness(0, 6, 0, 0);
+            settings.Children.Add(button);
+        }
+
+        view.constructorHost = SurfaceHost(constructorSurface);
+        view.constructorHost.HorizontalContentAlignment = HorizontalAlignment.Center;
+        view.constructorHost.VerticalContentAlignment = VerticalAlignment.Center;
+        view.constructorHost.SizeChanged += view.OnHostSizeChanged;
+        view.constructorHost.Loaded += view.OnHostLoaded;
+        constructorSurface.Sheet = draft;
+        constructorSurface.Selected = null;
+        preview.Content = view.constructorHost;
+        screen.Unloaded += view.OnUnloaded;
+        content.Content = screen;
+        status.Text = $"Конструктор рамки · {draft.Cells.Count} ячеек";
+
+        void AddCell()
+        {
+            FrameCell cell = new();
+            ReadCellFields(cell);
+            draft.Cells.Add(cell);
+            constructorSurface.Selected = cell;
+            constructorSurface.InvalidateVisual();
+            status.Text = $"{draft.Cells.Count} ячеек";
+        }
+
+        void ChangeSelectedCell()
+        {
+            FrameCell cell = constructorSurface.Selected ?? throw new InvalidOperationException("Выбери ячейку на листе.");
+            ReadCellFields(cell);
+            constructorSurface.InvalidateVisual();
+        }
+
+        void ReadCellFields(FrameCell cell)
+        {
+            bool round = cellShape.SelectedIndex == 1;
+            double width = Number(round ? cellDiameter : cellWidth);
+            double height = round ? width : Number(cellHeight);
+            double x = Number(cellX);
+            double y = Number(cellY);
+            if (width <= 0 || height <= 0) throw new InvalidOperationException("Размер ячейки должен быть больше нуля.");
+            cell.X = x;
+            cell.Y = y;
+            cell.Width = width;
+            cell.Height = height;
+            cell.IsRound = round;
+        }
+    }
+
+    private void SaveTemplate()
+    {
+        string name = templateName.Text.Trim();
+        if (name.Length == 0) throw new InvalidOperationException("Введи название рамки.");
+        if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidOperationException("Название рамки содержит недопустимые символы.");
+        if (draft.Cells.Count == 0) throw new InvalidOperationException("Добавь в рамку хотя бы одну ячейку.");
+        if (!SheetSurface.FitsPaper(draft)) throw new InvalidOperationException("Ячейки выходят за край листа.");
+        if (SheetSurface.HasOverlaps(draft.Cells)) throw new InvalidOperationException("Ячейки перекрываются.");
+        FrameTemplate template = new()
+        {
+            Name = name,
+            Landscape = draft.Landscape,
+            Cells = draft.Cells.Select(cell => new FrameCell { X = cell.X, Y = cell.Y, Width = cell.Width, Height = cell.Height, IsRound = cell.IsRound }).ToList()
+        };
+        int existing = templates.FindIndex(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+        if (existing >= 0) templates[existing] = template;
+        else templates.Add(template);
+        SaveTemplates();
+        activeTemplate = template;
+        ApplyFrameTemplate();
+        ShowLayout();
+    }
+
     private sealed class TemplateMenu
     {
         public ContextMenu menu = null!;

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.IO;
 
@@ -14,6 +15,7 @@ public sealed partial class MainWindow : Window
         if (!CheckFeatureAccess()) return;
         var horizontalOffset = layoutHost?.HorizontalOffset ?? 0d;
         var verticalOffset = layoutHost?.VerticalOffset ?? 0d;
+        var view = new an { qg = this, horizontalOffset = horizontalOffset, verticalOffset = verticalOffset };
         LeaveColorScreen();
         SetWorkspaceHeader("Макет");
         var root = ScreenWithBottomButton("Фотография", out var settings, out var preview, "Печатать…", PrintAsync, 248,
@@ -38,6 +40,7 @@ public sealed partial class MainWindow : Window
         Detach(sheetList); sheetList.Background = Brushes.Transparent; sheetList.BorderThickness = new(0);
         UiMotion.SmoothScroll(sheetList, horizontal: false);
         ScrollViewer.SetHorizontalScrollBarVisibility(sheetList, ScrollBarVisibility.Disabled);
+        sheetList.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         sheetList.SelectionChanged -= SheetSelectionChanged;
         sheetList.SelectionChanged += SheetSelectionChanged;
         Grid.SetRow(sheetList, 1); left.Children.Add(sheetList);
@@ -156,14 +159,13 @@ public sealed partial class MainWindow : Window
         turn90Modes.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         turn90Modes.ColumnDefinitions.Add(new() { Width = new GridLength(46) });
         turn90Modes.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-        var rotateAllMode = false;
-        var rotateMinus = Button("↶ 90°", () => Rotate90(-1));
-        var rotatePlus = Button("↷ 90°", () => Rotate90(1));
+        var rotateMinus = Button("↶ 90°", view.RotateLeft);
+        var rotatePlus = Button("↷ 90°", view.RotateRight);
         turn90Modes.Children.Add(rotateMinus);
         Grid.SetColumn(rotatePlus, 2);
         turn90Modes.Children.Add(rotatePlus);
         settings.Children.Add(turn90Modes);
-        settings.Children.Add(Button("Вписать / заполнить", FillOrFit));
+        settings.Children.Add(Button("Вписать / заполнить", view.ToggleFill));
 
         var rotatePad = new Grid { Margin = new(0, 12, 0, 12), HorizontalAlignment = HorizontalAlignment.Center };
         rotatePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
@@ -172,19 +174,19 @@ public sealed partial class MainWindow : Window
         rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        var rotMin = Button("▲", () => AdjustSelectedAngle(-1));
+        var rotMin = Button("▲", view.MoveUp);
         rotMin.Width = 40; rotMin.Height = 40; rotMin.Margin = new(0, 0, 4, 0);
         Grid.SetRow(rotMin, 0); Grid.SetColumn(rotMin, 1); rotatePad.Children.Add(rotMin);
-        var rot90Min = Button("◄", () => AdjustSelectedAngleBy90(-1));
+        var rot90Min = Button("◄", view.MoveLeft);
         rot90Min.Width = 40; rot90Min.Height = 40; rot90Min.Margin = new(0, 4, 4, 4);
         Grid.SetRow(rot90Min, 1); Grid.SetColumn(rot90Min, 0); rotatePad.Children.Add(rot90Min);
-        var rotReset = Button("⊙", ResetSelectedAngle);
+        var rotReset = Button("⊙", view.ResetOffset);
         rotReset.Width = 40; rotReset.Height = 40; rotReset.Margin = new(0, 4, 4, 4);
         Grid.SetRow(rotReset, 1); Grid.SetColumn(rotReset, 1); rotatePad.Children.Add(rotReset);
-        var rot90Plus = Button("►", () => AdjustSelectedAngleBy90(1));
+        var rot90Plus = Button("►", view.MoveRight);
         rot90Plus.Width = 40; rot90Plus.Height = 40; rot90Plus.Margin = new(0, 4, 0, 4);
         Grid.SetRow(rot90Plus, 1); Grid.SetColumn(rot90Plus, 2); rotatePad.Children.Add(rot90Plus);
-        var rotPlus = Button("▼", () => AdjustSelectedAngle(1));
+        var rotPlus = Button("▼", view.MoveDown);
         rotPlus.Width = 40; rotPlus.Height = 40; rotPlus.Margin = new(0, 0, 4, 0);
         Grid.SetRow(rotPlus, 2); Grid.SetColumn(rotPlus, 1); rotatePad.Children.Add(rotPlus);
         int angleIndex = settings.Children.Count - 2;
@@ -220,7 +222,8 @@ public sealed partial class MainWindow : Window
             button.Margin = new(0);
         }
         singlePhoto.Margin = new(0, 0, 4, 0);
-        singlePhoto.Click += (_, _) => rotateAllMode = false; wholeSheet.Click += (_, _) => rotateAllMode = true; SetRotateScope(false);
+        view.singlePhoto = singlePhoto; view.wholeSheet = wholeSheet;
+        singlePhoto.Click += view.OnSinglePhotoClick; wholeSheet.Click += view.OnWholeSheetClick; view.SetRotateMode(false);
         turnScope.Children.Add(singlePhoto);
         Grid.SetColumn(wholeSheet, 1);
         turnScope.Children.Add(wholeSheet);
@@ -230,12 +233,7 @@ public sealed partial class MainWindow : Window
         RenderFrameTiles();
         RefreshSheetList();
         UpdatePhotoFields();
-        layoutHost.Loaded += (_, _) =>
-        {
-            FitLayoutSheet();
-            layoutHost.ScrollToHorizontalOffset(horizontalOffset);
-            layoutHost.ScrollToVerticalOffset(verticalOffset);
-        };
+        layoutHost.Loaded += view.RestoreLayoutView;
         status.Text = $"{AllCopies().Count()} фото · {sheets.Count} листов";
     }
     internal void ClampPhotoOffset(FrameCell cell, PhotoCopy photo)
@@ -345,5 +343,293 @@ public sealed partial class MainWindow : Window
     private void MoveSheet(PrintSheet source, PrintSheet target, bool after)
     {
         if (MoveListItem(sheets, source, target, after)) RecordManualPlacement();
+    }
+
+    private static bool MoveListItem<T>(List<T> list, T source, T target, bool after)
+    {
+        var from = list.IndexOf(source);
+        if (from < 0 || EqualityComparer<T>.Default.Equals(source, target) || !list.Contains(target)) return false;
+        list.RemoveAt(from);
+        var to = list.IndexOf(target) + (after ? 1 : 0);
+        list.Insert(to, source);
+        return to != from;
+    }
+
+    private bool refreshingSheetList;
+
+    private void RefreshSheetList()
+    {
+        refreshingSheetList = true;
+        try
+        {
+            if (!sheets.Contains(currentSheet)) currentSheet = sheets.Count > 0 ? sheets[0] : null!;
+            sheetList.Items.Clear();
+            for (var index = 0; index < sheets.Count; index++)
+            {
+                var sheet = sheets[index];
+                var card = new Grid { Tag = sheet, Background = Brushes.Transparent, Margin = new(4, 2, 4, 2) };
+                card.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+                card.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+                var caption = new StackPanel();
+                caption.Children.Add(new TextBlock { Text = $"Лист {index + 1}", FontWeight = FontWeights.SemiBold, Foreground = AppTheme.TextPrimary });
+                caption.Children.Add(Text($"Фото: {sheet.Cells.Count(cell => cell.Photo != null)} из {sheet.Cells.Count}"));
+                card.Children.Add(caption);
+                var print = new CheckBox
+                {
+                    Content = "печать",
+                    IsChecked = sheet.Enabled,
+                    Foreground = AppTheme.TextSecondary,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    ToolTip = "Печатать этот лист"
+                };
+                print.Checked += (_, _) => sheet.Enabled = true;
+                print.Unchecked += (_, _) => sheet.Enabled = false;
+                Grid.SetColumn(print, 1);
+                card.Children.Add(print);
+                sheetList.Items.Add(card);
+            }
+            sheetList.SelectedIndex = sheets.IndexOf(currentSheet);
+        }
+        finally { refreshingSheetList = false; }
+
+        var selectionLost = layoutSurface.Selected is { } selected && currentSheet?.Cells.Contains(selected) != true;
+        layoutSurface.Sheet = sheets.Count > 0 ? currentSheet : null;
+        if (selectionLost)
+        {
+            layoutSurface.Selected = null;
+            UpdatePhotoFields();
+        }
+        UpdateSheetPosition();
+        refreshSelectedPhotosPanel?.Invoke();
+        if (layoutAutoFit) FitLayoutSheet();
+        layoutSurface.InvalidateVisual();
+    }
+
+    private void SheetSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (refreshingSheetList || sheetList.SelectedItem is not FrameworkElement { Tag: PrintSheet sheet } || ReferenceEquals(sheet, currentSheet)) return;
+        currentSheet = sheet;
+        layoutSurface.Sheet = sheet;
+        layoutSurface.Selected = null;
+        UpdatePhotoFields();
+        UpdateSheetPosition();
+        if (layoutAutoFit) FitLayoutSheet();
+        layoutSurface.InvalidateVisual();
+    }
+
+    private void UpdateSheetPosition()
+    {
+        var index = sheets.IndexOf(currentSheet);
+        if (sheetPosition != null) sheetPosition.Text = sheets.Count == 0 ? "Нет листов" : $"{index + 1} из {sheets.Count}";
+        if (previousSheetButton != null) previousSheetButton.IsEnabled = index > 0;
+        if (nextSheetButton != null) nextSheetButton.IsEnabled = index >= 0 && index < sheets.Count - 1;
+    }
+
+    private void MoveBySelection(int delta)
+    {
+        var index = sheets.IndexOf(currentSheet) + delta;
+        if (index < 0 || index >= sheets.Count) return;
+        sheetList.SelectedIndex = index;
+        sheetList.ScrollIntoView(sheetList.SelectedItem);
+    }
+
+    private void ShowFrameLibrary(bool frames)
+    {
+        showFrameLibrary = frames;
+        sheetList.Visibility = frames ? Visibility.Collapsed : Visibility.Visible;
+        if (frameTiles.Parent is ScrollViewer framesScroll) framesScroll.Visibility = frames ? Visibility.Visible : Visibility.Collapsed;
+        if (frameActionsButton != null) frameActionsButton.Visibility = frames ? Visibility.Visible : Visibility.Collapsed;
+        if (sheetList.Parent is Grid left && left.Children.OfType<Grid>().FirstOrDefault() is { } switcher)
+        {
+            var tabs = switcher.Children.OfType<Button>().ToList();
+            if (tabs.Count == 2)
+            {
+                tabs[0].Tag = frames ? null : "selected";
+                tabs[1].Tag = frames ? "selected" : null;
+            }
+        }
+    }
+
+    private void RenderFrameTiles()
+    {
+        frameTiles.Children.Clear();
+        foreach (var template in templates)
+        {
+            var active = ReferenceEquals(template, activeTemplate);
+            const double miniatureScale = 0.2;
+            var miniature = new Canvas
+            {
+                Width = (template.Landscape ? 297 : 210) * miniatureScale,
+                Height = (template.Landscape ? 210 : 297) * miniatureScale,
+                Background = Brushes.White,
+                ClipToBounds = true,
+                Margin = new(0, 0, 10, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            foreach (var cell in template.Cells)
+            {
+                System.Windows.Shapes.Shape shape = cell.IsRound ? new System.Windows.Shapes.Ellipse() : new System.Windows.Shapes.Rectangle();
+                shape.Width = cell.Width * miniatureScale;
+                shape.Height = cell.Height * miniatureScale;
+                shape.Fill = AppTheme.TextSecondary;
+                Canvas.SetLeft(shape, cell.X * miniatureScale);
+                Canvas.SetTop(shape, cell.Y * miniatureScale);
+                miniature.Children.Add(shape);
+            }
+
+            var caption = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            caption.Children.Add(new TextBlock { Text = template.Name, Foreground = AppTheme.TextPrimary, FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal, TextTrimming = TextTrimming.CharacterEllipsis });
+            caption.Children.Add(Text($"Ячеек: {template.Cells.Count}"));
+            var face = new DockPanel();
+            face.Children.Add(miniature);
+            face.Children.Add(caption);
+            var card = new Border
+            {
+                Tag = template,
+                Child = face,
+                Background = active ? AppTheme.RaisedBackground : Brushes.Transparent,
+                BorderBrush = active ? AppTheme.Accent : AppTheme.PanelBorder,
+                BorderThickness = new(active ? 2 : 1),
+                CornerRadius = new(10),
+                Padding = new(8),
+                Margin = new(8, 0, 8, 6),
+                Cursor = Cursors.Hand,
+                ToolTip = template.Name
+            };
+            card.MouseLeftButtonUp += async (_, e) =>
+            {
+                e.Handled = true;
+                await RunActionAsync(template.Name, () =>
+                {
+                    activeTemplate = template;
+                    ApplyFrameTemplate();
+                    SaveTemplates();
+                    return Task.CompletedTask;
+                });
+            };
+            frameTiles.Children.Add(card);
+        }
+    }
+
+    private void MoveFrameTemplate(FrameTemplate source, FrameTemplate target, bool after)
+    {
+        if (!MoveListItem(templates, source, target, after)) return;
+        RenderFrameTiles();
+        try { SaveTemplates(); }
+        catch (Exception ex) { ShowError("Порядок рамок", ex); }
+    }
+
+    private const string AppName = "FrameKit";
+
+    private void BuildNavigation()
+    {
+        topBar.Margin = new(12, 10, 12, 0);
+        topBar.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+        topBar.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        var photosButton = Button("Фотографии", ShowPhotos);
+        var layoutButton = AsyncButton("Макет", BeginLayoutExportAsync);
+        layoutButton.ToolTip = "Разложить выбранные фотографии по листам";
+        foreach (var button in new[] { photosButton, layoutButton })
+        {
+            button.MinWidth = 110;
+            button.Margin = new(0, 0, 6, 0);
+            topLeft.Children.Add(button);
+        }
+        topBar.Children.Add(topLeft);
+        Grid.SetColumn(topRight, 1);
+        topBar.Children.Add(topRight);
+        DockPanel.SetDock(topBar, Dock.Top);
+        root.Children.Add(topBar);
+    }
+
+    private void SetWorkspaceHeader(string screen)
+    {
+        currentScreen = screen;
+        foreach (var button in topLeft.Children.OfType<Button>())
+        {
+            var current = Equals(button.Content, screen);
+            button.Tag = current ? "selected" : null;
+            AutomationProperties.SetHelpText(button, current ? "Выбрано" : "");
+        }
+    }
+
+    private static void Detach(FrameworkElement element)
+    {
+        switch (element.Parent)
+        {
+            case Panel panel:
+                panel.Children.Remove(element);
+                break;
+            case ContentControl control when ReferenceEquals(control.Content, element):
+                control.Content = null;
+                break;
+            case Decorator decorator when ReferenceEquals(decorator.Child, element):
+                decorator.Child = null;
+                break;
+            case ItemsControl items:
+                items.Items.Remove(element);
+                break;
+        }
+    }
+
+    private static ScrollViewer SurfaceHost(SheetSurface surface)
+    {
+        Detach(surface);
+        return new ScrollViewer
+        {
+            Content = surface,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+    }
+
+    private static void AddField(Panel panel, string label, UIElement input)
+    {
+        if (input is FrameworkElement element) Detach(element);
+        panel.Children.Add(Text(label));
+        panel.Children.Add(input);
+    }
+
+    private Grid ScreenWithBottomButton(string title, out StackPanel settings, out ContentControl preview, string primaryTitle, Func<Task> primaryAction, double settingsWidth, string? secondaryTitle = null, Func<Task>? secondaryAction = null, Func<Task>? printSettingsAction = null)
+    {
+        var screen = new Grid { Margin = new(12, 0, 12, 0) };
+        screen.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+        screen.ColumnDefinitions.Add(new() { Width = new GridLength(settingsWidth) });
+
+        preview = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch, Focusable = false };
+        screen.Children.Add(AppTheme.Surface(preview));
+
+        var column = new Grid();
+        column.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        column.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+        column.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        column.Children.Add(Heading(title));
+        settings = new StackPanel();
+        var settingsScroll = new ScrollViewer
+        {
+            Content = settings,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
+        };
+        UiMotion.SmoothScroll(settingsScroll, horizontal: false);
+        Grid.SetRow(settingsScroll, 1);
+        column.Children.Add(settingsScroll);
+
+        var buttons = new StackPanel { Margin = new(0, 12, 0, 0) };
+        var primary = AsyncButton(primaryTitle, primaryAction);
+        primary.Tag = "primary";
+        buttons.Children.Add(primary);
+        if (secondaryTitle != null && secondaryAction != null) buttons.Children.Add(AsyncButton(secondaryTitle, secondaryAction));
+        if (printSettingsAction != null) buttons.Children.Add(AsyncButton("Настройки печати…", printSettingsAction));
+        foreach (var button in buttons.Children.OfType<Button>()) button.Margin = new(0, 6, 0, 0);
+        Grid.SetRow(buttons, 2);
+        column.Children.Add(buttons);
+
+        var settingsPanel = AppTheme.Surface(column);
+        settingsPanel.Padding = new(16, 14, 16, 14);
+        settingsPanel.Margin = new(12, 0, 0, 0);
+        Grid.SetColumn(settingsPanel, 1);
+        screen.Children.Add(settingsPanel);
+        return screen;
     }
 }
