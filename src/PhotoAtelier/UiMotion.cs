@@ -57,9 +57,10 @@ internal static class UiMotion
             if ((Keyboard.Modifiers & ModifierKeys.Control) != 0) return;
             ScrollViewer? scroller = Scroller ??= FindScrollViewer(element);
             if (scroller is null || Scrollable(scroller) <= 0) return;
+            ItemScrolling |= scroller.CanContentScroll;
             for (DependencyObject? node = e.OriginalSource as DependencyObject; node is not null && node != scroller; node = Parent(node))
             {
-                if (node is ScrollViewer inner && Scrollable(inner) > 0) return;
+                if (node is Slider || node is ScrollViewer inner && Scrollable(inner) > 0) return;
             }
 
             double offset = Horizontal ? scroller.HorizontalOffset : scroller.VerticalOffset;

@@ -674,6 +674,7 @@ public class CloneStampEditor : Window
         }
 
         var clonedMetadata = metadata.Clone();
+        if (clonedMetadata.ContainsQuery("/app1/ifd/{ushort=274}")) clonedMetadata.SetQuery("/app1/ifd/{ushort=274}", (ushort)1);
         var frameWithMetadata = BitmapFrame.Create(destFrame, null, clonedMetadata, null);
 
         var encoder = new JpegBitmapEncoder { QualityLevel = 95 };
