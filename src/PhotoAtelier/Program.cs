@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 
 namespace PhotoAtelier;
 
@@ -9,6 +10,7 @@ public static class Program
     {
         Application application = new();
         LucideIcons.Install();
+        application.Resources[typeof(Button)] = AppTheme.ButtonStyle();
         application.Run(new MainWindow());
     }
 }
