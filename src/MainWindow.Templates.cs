@@ -45,11 +45,7 @@ public sealed partial class MainWindow
             try
             {
                 TemplateData? data = JsonSerializer.Deserialize<TemplateData>(File.ReadAllText(file));
-                if (data == null || string.IsNullOrWhiteSpace(data.Name) || data.Cells == null || data.Cells.Count == 0 ||
-                    data.Cells.Any(cell => cell == null || cell.Width <= 0 || cell.Height <= 0))
-                    throw new InvalidDataException("нет ячеек или неверный размер ячейки.");
-                if (loaded.Any(template => string.Equals(template.Name, data.Name, StringComparison.OrdinalIgnoreCase)))
-                    throw new InvalidDataException("рамка «" + data.Name + "» уже загружена.");
+                if (data?.Cells == null) throw new InvalidDataException("нет ячеек.");
                 loaded.Add(new FrameTemplate
                 {
                     Name = data.Name,

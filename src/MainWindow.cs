@@ -649,7 +649,7 @@ public sealed partial class MainWindow : Window
         return number;
     }
 
-    private sealed record PhotoRow(PhotoItem[]? Photos, string? MessageText, int Columns = 1)
+    private sealed partial record PhotoRow(PhotoItem[]? Photos, string? MessageText, int Columns = 1)
     {
         public static PhotoRow Message(string message) => new(null, message);
     }

@@ -716,26 +716,26 @@ public sealed partial class MainWindow : Window
         RenderPhotoTiles(photoSort);
     }
 
-    private async Task DeleteSelectedPhotosAsync(IReadOnlyCollection<PhotoItem> photos)
+    private async Task DeleteSelectedPhotosAsync(IReadOnlyCollection<PhotoItem> selection)
     {
-        if (photos.Count == 0)
+        if (selection.Count == 0)
         {
             return;
         }
-        var question = photos.Count == 1
-            ? "Удалить файл \"" + photos.First().FileName + "\"?\n\nФайл будет перемещен в корзину."
-            : $"Удалить выбранные фотографии ({photos.Count})?\n\nФайлы будут перемещены в корзину.";
+        var question = selection.Count == 1
+            ? "Удалить файл \"" + selection.First().FileName + "\"?\n\nФайл будет перемещен в корзину."
+            : $"Удалить выбранные фотографии ({selection.Count})?\n\nФайлы будут перемещены в корзину.";
         if (MessageBox.Show(question, "Удаление фотографии", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
         }
         var deleted = new List<PhotoItem>();
         Exception? error = null;
-        foreach (var photo in photos)
+        foreach (var photo in selection)
         {
             try
             {
-                await Task.Run(() => FileSystem.DeleteFile(photo.Path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin));
+                FileSystem.DeleteFile(photo.Path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
                 deleted.Add(photo);
             }
             catch (Exception ex)
@@ -746,7 +746,7 @@ public sealed partial class MainWindow : Window
         }
         foreach (var photo in deleted)
         {
-            this.photos.Remove(photo);
+            photos.Remove(photo);
             catalogPhotoEntries.Remove(photo);
         }
         if (deleted.Count > 0)

@@ -355,42 +355,35 @@ public sealed partial class MainWindow : Window
         return to != from;
     }
 
-    private bool refreshingSheetList;
-
     private void RefreshSheetList()
     {
-        refreshingSheetList = true;
-        try
+        if (!sheets.Contains(currentSheet)) currentSheet = sheets.Count > 0 ? sheets[0] : null!;
+        sheetList.Items.Clear();
+        for (var index = 0; index < sheets.Count; index++)
         {
-            if (!sheets.Contains(currentSheet)) currentSheet = sheets.Count > 0 ? sheets[0] : null!;
-            sheetList.Items.Clear();
-            for (var index = 0; index < sheets.Count; index++)
+            var sheet = sheets[index];
+            var card = new Grid { Tag = sheet, Background = Brushes.Transparent, Margin = new(4, 2, 4, 2) };
+            card.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
+            card.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+            var caption = new StackPanel();
+            caption.Children.Add(new TextBlock { Text = $"Лист {index + 1}", FontWeight = FontWeights.SemiBold, Foreground = AppTheme.TextPrimary });
+            caption.Children.Add(Text($"Фото: {sheet.Cells.Count(cell => cell.Photo != null)} из {sheet.Cells.Count}"));
+            card.Children.Add(caption);
+            var print = new CheckBox
             {
-                var sheet = sheets[index];
-                var card = new Grid { Tag = sheet, Background = Brushes.Transparent, Margin = new(4, 2, 4, 2) };
-                card.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-                card.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-                var caption = new StackPanel();
-                caption.Children.Add(new TextBlock { Text = $"Лист {index + 1}", FontWeight = FontWeights.SemiBold, Foreground = AppTheme.TextPrimary });
-                caption.Children.Add(Text($"Фото: {sheet.Cells.Count(cell => cell.Photo != null)} из {sheet.Cells.Count}"));
-                card.Children.Add(caption);
-                var print = new CheckBox
-                {
-                    Content = "печать",
-                    IsChecked = sheet.Enabled,
-                    Foreground = AppTheme.TextSecondary,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    ToolTip = "Печатать этот лист"
-                };
-                print.Checked += (_, _) => sheet.Enabled = true;
-                print.Unchecked += (_, _) => sheet.Enabled = false;
-                Grid.SetColumn(print, 1);
-                card.Children.Add(print);
-                sheetList.Items.Add(card);
-            }
-            sheetList.SelectedIndex = sheets.IndexOf(currentSheet);
+                Content = "печать",
+                IsChecked = sheet.Enabled,
+                Foreground = AppTheme.TextSecondary,
+                VerticalAlignment = VerticalAlignment.Center,
+                ToolTip = "Печатать этот лист"
+            };
+            print.Checked += (_, _) => sheet.Enabled = true;
+            print.Unchecked += (_, _) => sheet.Enabled = false;
+            Grid.SetColumn(print, 1);
+            card.Children.Add(print);
+            sheetList.Items.Add(card);
         }
-        finally { refreshingSheetList = false; }
+        sheetList.SelectedIndex = sheets.IndexOf(currentSheet);
 
         var selectionLost = layoutSurface.Selected is { } selected && currentSheet?.Cells.Contains(selected) != true;
         layoutSurface.Sheet = sheets.Count > 0 ? currentSheet : null;
@@ -407,7 +400,7 @@ public sealed partial class MainWindow : Window
 
     private void SheetSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (refreshingSheetList || sheetList.SelectedItem is not FrameworkElement { Tag: PrintSheet sheet } || ReferenceEquals(sheet, currentSheet)) return;
+        if (sheetList.SelectedItem is not FrameworkElement { Tag: PrintSheet sheet } || ReferenceEquals(sheet, currentSheet)) return;
         currentSheet = sheet;
         layoutSurface.Sheet = sheet;
         layoutSurface.Selected = null;
@@ -456,37 +449,13 @@ public sealed partial class MainWindow : Window
         foreach (var template in templates)
         {
             var active = ReferenceEquals(template, activeTemplate);
-            const double miniatureScale = 0.2;
-            var miniature = new Canvas
-            {
-                Width = (template.Landscape ? 297 : 210) * miniatureScale,
-                Height = (template.Landscape ? 210 : 297) * miniatureScale,
-                Background = Brushes.White,
-                ClipToBounds = true,
-                Margin = new(0, 0, 10, 0),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            foreach (var cell in template.Cells)
-            {
-                System.Windows.Shapes.Shape shape = cell.IsRound ? new System.Windows.Shapes.Ellipse() : new System.Windows.Shapes.Rectangle();
-                shape.Width = cell.Width * miniatureScale;
-                shape.Height = cell.Height * miniatureScale;
-                shape.Fill = AppTheme.TextSecondary;
-                Canvas.SetLeft(shape, cell.X * miniatureScale);
-                Canvas.SetTop(shape, cell.Y * miniatureScale);
-                miniature.Children.Add(shape);
-            }
-
             var caption = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             caption.Children.Add(new TextBlock { Text = template.Name, Foreground = AppTheme.TextPrimary, FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal, TextTrimming = TextTrimming.CharacterEllipsis });
             caption.Children.Add(Text($"Ячеек: {template.Cells.Count}"));
-            var face = new DockPanel();
-            face.Children.Add(miniature);
-            face.Children.Add(caption);
             var card = new Border
             {
                 Tag = template,
-                Child = face,
+                Child = caption,
                 Background = active ? AppTheme.RaisedBackground : Brushes.Transparent,
                 BorderBrush = active ? AppTheme.Accent : AppTheme.PanelBorder,
                 BorderThickness = new(active ? 2 : 1),
@@ -503,7 +472,6 @@ public sealed partial class MainWindow : Window
                 {
                     activeTemplate = template;
                     ApplyFrameTemplate();
-                    SaveTemplates();
                     return Task.CompletedTask;
                 });
             };
@@ -562,12 +530,6 @@ public sealed partial class MainWindow : Window
                 break;
             case ContentControl control when ReferenceEquals(control.Content, element):
                 control.Content = null;
-                break;
-            case Decorator decorator when ReferenceEquals(decorator.Child, element):
-                decorator.Child = null;
-                break;
-            case ItemsControl items:
-                items.Items.Remove(element);
                 break;
         }
     }

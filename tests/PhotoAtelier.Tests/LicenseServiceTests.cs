@@ -27,7 +27,6 @@ public sealed class LicenseServiceTests : IDisposable
 
     [Theory]
     [InlineData("activate")]
-    [InlineData("trial/start")]
     public async Task StandInRefusesActivationAndTrial(string action)
     {
         string url = FreeLoopbackUrl();

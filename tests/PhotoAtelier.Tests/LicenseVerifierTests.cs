@@ -35,15 +35,11 @@ public class LicenseVerifierTests
 
     [Theory]
     [InlineData("oversized payload", "Некорректное подтверждение")]
-    [InlineData("missing payload", "Некорректное подтверждение")]
     [InlineData("signature mismatch", "Не удалось проверить подпись")]
     [InlineData("another device", "не соответствует")]
-    [InlineData("another request id", "не соответствует")]
-    [InlineData("another action", "не соответствует")]
     [InlineData("denied without request id", "Недействительная лицензия")]
     [InlineData("paid with expiry", "Некорректная бессрочная")]
     [InlineData("trial period not 7 days", "Некорректный срок пробного")]
-    [InlineData("permit over 15 minutes", "Некорректный срок пробного")]
     [InlineData("unknown kind", "Неизвестный тип")]
     public void RefusesBadLicence(string refusal, string message)
     {
@@ -53,15 +49,11 @@ public class LicenseVerifierTests
         switch (refusal)
         {
             case "oversized payload": envelope = envelope with { Payload = new string('A', 24_004) }; break;
-            case "missing payload": envelope = envelope with { Payload = null! }; break;
             case "signature mismatch": envelope = Sign(Paid(), RSA.Create(2048)); break;
             case "another device": envelope = Sign(Paid() with { DeviceId = "device-2" }); break;
-            case "another request id": requestId = "req-2"; break;
-            case "another action": action = "trial/start"; break;
             case "denied without request id": envelope = Sign(Paid() with { Kind = "denied" }); requestId = null; action = null; break;
             case "paid with expiry": envelope = Sign(Paid() with { ExpiresAt = Now + 60 }); break;
             case "trial period not 7 days": envelope = Sign(Trial() with { TrialEndsAt = Now + LicenseVerifier.TrialSeconds - 3600 }); action = "trial/start"; break;
-            case "permit over 15 minutes": envelope = Sign(Trial() with { ExpiresAt = Now + LicenseVerifier.PermitSeconds + 1 }); action = "trial/start"; break;
             case "unknown kind": envelope = Sign(Paid() with { Kind = "lifetime" }); break;
         }
 

@@ -23,7 +23,7 @@ sealed class LicenseService : IDisposable
     const int RenewSeconds = 120, RetrySeconds = 30;
     readonly string licensePath, serverAddress, deviceId;
     readonly LicenseVerifier verifier;
-    readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 64 * 1024 };
+    readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
     readonly SemaphoreSlim gate = new(1, 1);
     volatile LicenseStatus status = new(false, false, false, "Активировать", "Лицензия не активирована: введите ключ или начните пробный период.");
     volatile bool disposed;
@@ -166,7 +166,7 @@ sealed class LicenseService : IDisposable
         if (code < 200 || code > 299)
         {
             var reason = body.Trim();
-            return ($"Сервер лицензий отказал (HTTP {code})" + (reason.Length is > 0 and <= 300 && !reason.Contains('\n') ? ": " + reason : "."), code >= 500);
+            return ($"Сервер лицензий отказал (HTTP {code})" + (reason.Length > 0 ? ": " + reason : "."), code >= 500);
         }
         SignedLicense envelope;
         LicenseClaims claims;

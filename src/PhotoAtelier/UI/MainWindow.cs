@@ -557,15 +557,14 @@ public sealed partial class MainWindow
             return null;
         }
 
-        DependencyObject? hit = VisualTreeHelper.HitTest(photoTiles, Mouse.GetPosition(photoTiles))?.VisualHit;
-        for (Border? card = hit is null ? null : FindParent<Border>(hit);
-            card is not null;
-            card = VisualTreeHelper.GetParent(card) is { } parent ? FindParent<Border>(parent) : null)
+        DependencyObject? current = VisualTreeHelper.HitTest(photoTiles, Mouse.GetPosition(photoTiles))?.VisualHit;
+        while (current != null)
         {
-            if (card.Tag is PhotoItem photo)
+            if (current is Border { Tag: PhotoItem photo })
             {
                 return photo;
             }
+            current = VisualTreeHelper.GetParent(current);
         }
 
         return null;
