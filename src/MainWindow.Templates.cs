@@ -289,16 +289,15 @@ public sealed partial class MainWindow
                 return;
             menu.IsOpen = false;
             FrameTemplate toDelete = window.activeTemplate;
+            string file = Path.Combine(window.dataDirectory, "Templates", toDelete.Name + ".json");
+            if (File.Exists(file))
+            {
+                File.Delete(file);
+            }
             if (new[] { "Без рамки (A4)", "Две 90 × 130", "Четыре 90 × 130", "Одна 180 × 270" }
                     .Any(name => name.Equals(toDelete.Name, StringComparison.OrdinalIgnoreCase)))
                 window.deletedBuiltInTemplates.Add(toDelete.Name);
             window.templates.Remove(toDelete);
-            string file = Path.Combine(window.dataDirectory, "Templates", toDelete.Name + ".json");
-            if (File.Exists(file))
-            {
-                try { File.Delete(file); }
-                catch { }
-            }
             window.activeTemplate = window.templates.Count > 0 ? window.templates[0] : null;
             if (window.activeTemplate != null) window.ApplyFrameTemplate();
             window.RenderFrameTiles();

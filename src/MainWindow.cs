@@ -410,7 +410,9 @@ public sealed partial class MainWindow : Window
         if (enabled.Any(s => s.Landscape != orientation)) throw new InvalidOperationException("Все листы должны иметь одну ориентацию.");
 
         var dialog = new PrintDialog { UserPageRangeEnabled = false, SelectedPagesEnabled = false, CurrentPageEnabled = false };
-        if (selectedPrinterName is not null) dialog.PrintQueue = new PrintQueue(new PrintServer(), selectedPrinterName);
+        using var server = new PrintServer();
+        using var saved = selectedPrinterName is null ? null : new PrintQueue(server, selectedPrinterName);
+        if (saved is not null) dialog.PrintQueue = saved;
         if (savedPrintTicket is not null) dialog.PrintTicket = savedPrintTicket.Clone();
         var ticket = dialog.PrintTicket ?? new PrintTicket();
         ticket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA4);
@@ -548,9 +550,10 @@ public sealed partial class MainWindow : Window
         status.Text = $"Отправка {sequenceNumber}/{totalSheets}…";
         await Dispatcher.Yield(DispatcherPriority.Background);
         var dialog = new PrintDialog();
-        string printerName = originalDialog.PrintQueue?.Name
+        string printerName = originalDialog.PrintQueue?.FullName
             ?? throw new InvalidOperationException("PrintQueue отсутствует");
-        var queue = new PrintQueue(new PrintServer(), printerName);
+        using var server = new PrintServer();
+        var queue = new PrintQueue(server, printerName);
         try
         {
             dialog.PrintQueue = queue;

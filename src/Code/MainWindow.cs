@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
                 }
                 var ext = Path.GetExtension(photo.Path);
                 var newPath = Path.Combine(Path.GetDirectoryName(photo.Path)!, newName + ext);
-                if (File.Exists(newPath))
+                if (File.Exists(newPath) && !newPath.Equals(photo.Path, StringComparison.OrdinalIgnoreCase))
                 {
                     Notify("Файл с таким именем уже существует");
                     return;

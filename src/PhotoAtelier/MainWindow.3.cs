@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         var baseScale = (photo.Fill ? Math.Max(cell.Width / w, cell.Height / h) : Math.Min(cell.Width / w, cell.Height / h)) * photo.Zoom;
         var scaledW = w * baseScale;
         var scaledH = h * baseScale;
-        var quarterTurn = photo.Angle % 180d != 0d;
+        var quarterTurn = Math.Abs(Math.IEEERemainder(photo.Angle, 180d)) > 45d;
         var rotatedW = quarterTurn ? scaledH : scaledW;
         var rotatedH = quarterTurn ? scaledW : scaledH;
         var maxX = Math.Max(0d, (rotatedW - cell.Width) / 2d);

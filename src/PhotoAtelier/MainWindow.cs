@@ -232,6 +232,7 @@ public sealed partial class MainWindow : Window
         if (templates.Count == 0)
         {
             Notify("Не удалось загрузить рамки");
+            root.Children.Add(status);
             return;
         }
 

@@ -129,7 +129,7 @@ public static class PhotoEngine
         image.StreamSource = stream;
         image.EndInit();
         image.Freeze();
-        return ApplyExifOrientation(image, orientation);
+        return ApplyExifOrientation(DetachBitmap(image), orientation);
     }
 
     private static int ReadOrientation(BitmapFrame frame)

@@ -9,7 +9,9 @@ internal static class PrinterPreferences
     public static (string PrinterName, PrintTicket Ticket)? Show(Window owner, string? printerName, PrintTicket? ticket)
     {
         var dialog = new PrintDialog();
-        if (printerName is not null) dialog.PrintQueue = new PrintQueue(new PrintServer(), printerName);
+        using var server = new PrintServer();
+        using var saved = printerName is null ? null : new PrintQueue(server, printerName);
+        if (saved is not null) dialog.PrintQueue = saved;
         if (ticket is not null) dialog.PrintTicket = ticket.Clone();
         owner.Activate();
         if (dialog.ShowDialog() != true) return null;

@@ -451,6 +451,7 @@ public sealed partial class MainWindow
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
+                        if (cancellationToken.IsCancellationRequested) return;
                         int insertIndex = photos.Count;
                         for (int index = 0; index < photos.Count; index++)
                         {
