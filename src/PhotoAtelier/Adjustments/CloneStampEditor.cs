@@ -461,12 +461,14 @@ public class CloneStampEditor : Window
             tool.ApplyStamp(imagePos);
             hasUnsavedChanges = true;
             isStamping = true;
+            Mouse.Capture(sender as IInputElement);
             e.Handled = true;
         }
     }
 
     private void ViewBox_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
+        if (isStamping) Mouse.Capture(null);
         isStamping = false;
         e.Handled = true;
     }
@@ -604,6 +606,7 @@ public class CloneStampEditor : Window
             return;
         }
 
+        string? tempPath = null;
         try
         {
             int w = tool.WorkingImage.PixelWidth;
@@ -618,19 +621,13 @@ public class CloneStampEditor : Window
             var encoder = new JpegBitmapEncoder { QualityLevel = 95 };
             encoder.Frames.Add(BitmapFrame.Create(bitmapToSave));
 
-            string tempPath = System.IO.Path.GetTempFileName();
+            tempPath = System.IO.Path.GetTempFileName();
             using (var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
             {
                 encoder.Save(fileStream);
             }
 
-            try
-            {
-                CopyExifData(imagePath, tempPath);
-            }
-            catch
-            {
-            }
+            CopyExifData(imagePath, tempPath);
 
             if (!canEdit())
             {
@@ -639,8 +636,7 @@ public class CloneStampEditor : Window
                 return;
             }
 
-            File.Delete(imagePath);
-            File.Move(tempPath, imagePath);
+            File.Move(tempPath, imagePath, true);
             ImageSaved = true;
             hasUnsavedChanges = false;
 
@@ -648,6 +644,7 @@ public class CloneStampEditor : Window
         }
         catch (Exception ex)
         {
+            if (tempPath != null) File.Delete(tempPath);
             MessageBox.Show(this, $"Ошибка сохранения:\n{ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
@@ -658,7 +655,7 @@ public class CloneStampEditor : Window
         using (var sourceStream = File.OpenRead(sourcePath))
         {
             var decoder = BitmapDecoder.Create(sourceStream, BitmapCreateOptions.None, BitmapCacheOption.None);
-            metadata = decoder.Frames[0].Metadata as BitmapMetadata;
+            metadata = (decoder.Frames[0].Metadata as BitmapMetadata)?.Clone();
         }
 
         if (metadata == null)
@@ -698,6 +695,7 @@ public class CloneStampEditor : Window
         if (result == MessageBoxResult.Yes)
         {
             SaveImage();
+            e.Cancel = hasUnsavedChanges;
         }
         else if (result == MessageBoxResult.Cancel)
         {

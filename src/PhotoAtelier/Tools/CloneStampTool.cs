@@ -208,10 +208,8 @@ namespace PhotoAtelier
             int srcOffY = 0, srcOffX = 0;
             int dstOffY = 0, dstOffX = 0;
 
-            if (sx < 0) { dstOffX = -sx; sx = 0; }
-            if (sy < 0) { dstOffY = -sy; sy = 0; }
-            if (tx < 0) { srcOffX = -tx; tx = 0; }
-            if (ty < 0) { srcOffY = -ty; ty = 0; }
+            srcOffX = dstOffX = Math.Max(0, Math.Max(-sx, -tx)); sx += srcOffX; tx += srcOffX;
+            srcOffY = dstOffY = Math.Max(0, Math.Max(-sy, -ty)); sy += srcOffY; ty += srcOffY;
 
             int maxCopyW = Math.Min(S - dstOffX, S - srcOffX);
             int maxCopyH = Math.Min(S - dstOffY, S - srcOffY);
