@@ -423,7 +423,10 @@ public class CloneStampEditor : Window
         {
             if (tool.SourcePoint.HasValue && canEdit())
             {
+                Point anchor = tool.SourcePoint.Value;
+                tool.SourcePoint = new Point(imagePos.X + relativeOffset!.Value.X, imagePos.Y + relativeOffset.Value.Y);
                 tool.ApplyStamp(imagePos);
+                tool.SourcePoint = anchor;
                 hasUnsavedChanges = true;
             }
         }

@@ -229,6 +229,7 @@ namespace PhotoAtelier
             {
                 byte* buf = (byte*)WorkingImage.BackBuffer;
                 int stride = WorkingImage.BackBufferStride;
+                var sourcePixels = new Span<byte>(buf + sy * stride, maxCopyH * stride).ToArray();
 
                 for (int y = 0; y < maxCopyH; y++)
                     for (int x = 0; x < maxCopyW; x++)
@@ -241,19 +242,19 @@ namespace PhotoAtelier
                             byte maskAlpha = mask[maskY * S + maskX];
                             if (maskAlpha > 0)
                             {
-                                int fx = sx + x, fy = sy + y;
+                                int fx = sx + x;
                                 int tx2 = tx + x, ty2 = ty + y;
 
-                                byte* s = buf + fy * stride + fx * 4;
+                                int s = y * stride + fx * 4;
                                 byte* t = buf + ty2 * stride + tx2 * 4;
 
                                 double a = maskAlpha / 255.0;
                                 double ia = 1.0 - a;
 
                                 // BGRA layout in WriteableBitmap
-                                *t = (byte)(*t * ia + *s * a);             // B
-                                *(t + 1) = (byte)(*(t + 1) * ia + *(s + 1) * a); // G
-                                *(t + 2) = (byte)(*(t + 2) * ia + *(s + 2) * a); // R
+                                *t = (byte)(*t * ia + sourcePixels[s] * a);             // B
+                                *(t + 1) = (byte)(*(t + 1) * ia + sourcePixels[s + 1] * a); // G
+                                *(t + 2) = (byte)(*(t + 2) * ia + sourcePixels[s + 2] * a); // R
                             }
                         }
                     }
