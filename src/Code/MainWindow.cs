@@ -183,7 +183,10 @@ public sealed partial class MainWindow : Window
         {
             if (cell.Photo != null)
             {
+                PhotoItem removed = cell.Photo.Source;
                 cell.Photo = null;
+                removed.Copies--;
+                removed.ZeroedInLayout = removed.Copies == 0;
                 var allPhotos = new List<PhotoCopy>();
                 foreach (var s in sheets)
                     foreach (var c in s.Cells)
@@ -216,6 +219,9 @@ public sealed partial class MainWindow : Window
                     currentSheet = sheets.Count > 0 ? sheets[0] : null;
                     layoutSurface.Sheet = currentSheet;
                 }
+                orderedCopies.Clear();
+                orderedCopies.AddRange(AllCopies());
+                refreshSelectedPhotosPanel?.Invoke();
                 RefreshSheetList();
                 layoutSurface.InvalidateVisual();
                 UpdatePhotoFields();

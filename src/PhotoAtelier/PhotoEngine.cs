@@ -196,6 +196,7 @@ public static class PhotoEngine
     {
         if (!settings.IsValid) throw new ArgumentOutOfRangeException(nameof(settings));
         if (settings == new Adjustments()) return source;
+        if (source.Format != PixelFormats.Bgra32) source = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
         int w = source.PixelWidth, h = source.PixelHeight, stride = checked(w * 4);
         var input = new byte[checked(stride * h)];
         source.CopyPixels(input, stride, 0);
