@@ -424,7 +424,7 @@ public sealed partial class MainWindow : Window
         selectedPrinterName = dialog.PrintQueue?.FullName;
         savedPrintTicket = dialog.PrintTicket?.Clone();
 
-        var queue = dialog.PrintQueue ?? throw new InvalidOperationException("Принтер не выбран.");
+        using var queue = dialog.PrintQueue ?? throw new InvalidOperationException("Принтер не выбран.");
         var final = dialog.PrintTicket ?? throw new InvalidOperationException("Драйвер не вернул настройки печати.");
         var validation = queue.MergeAndValidatePrintTicket(queue.DefaultPrintTicket, final);
         var validated = validation.ValidatedPrintTicket;

@@ -15,7 +15,7 @@ internal static class PrinterPreferences
         if (ticket is not null) dialog.PrintTicket = ticket.Clone();
         owner.Activate();
         if (dialog.ShowDialog() != true) return null;
-        var queue = dialog.PrintQueue ?? throw new InvalidOperationException("Принтер не выбран.");
+        using var queue = dialog.PrintQueue ?? throw new InvalidOperationException("Принтер не выбран.");
         var chosen = dialog.PrintTicket ?? throw new InvalidOperationException("Драйвер не вернул настройки печати.");
         return (queue.FullName, chosen);
     }
