@@ -10,9 +10,9 @@ namespace PhotoAtelier;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class an
+    private sealed class LayoutView
     {
-        public MainWindow qg = null!;
+        public MainWindow window = null!;
         public bool rotateAllMode;
         public Button singlePhoto = null!;
         public Button wholeSheet = null!;
@@ -21,85 +21,85 @@ public sealed partial class MainWindow
 
         internal void RotateLeft()
         {
-            if (rotateAllMode && qg.currentSheet != null)
+            if (rotateAllMode && window.currentSheet != null)
             {
-                foreach (FrameCell cell in qg.currentSheet.Cells)
+                foreach (FrameCell cell in window.currentSheet.Cells)
                     if (cell.Photo is PhotoCopy copy) copy.Angle -= 90;
             }
-            else if (qg.layoutSurface.Selected?.Photo is PhotoCopy selectedPhoto)
+            else if (window.layoutSurface.Selected?.Photo is PhotoCopy selectedPhoto)
                 selectedPhoto.Angle -= 90;
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void RotateRight()
         {
-            if (rotateAllMode && qg.currentSheet != null)
+            if (rotateAllMode && window.currentSheet != null)
             {
-                foreach (FrameCell cell in qg.currentSheet.Cells)
+                foreach (FrameCell cell in window.currentSheet.Cells)
                     if (cell.Photo is PhotoCopy copy) copy.Angle += 90;
             }
-            else if (qg.layoutSurface.Selected?.Photo is PhotoCopy selectedPhoto)
+            else if (window.layoutSurface.Selected?.Photo is PhotoCopy selectedPhoto)
                 selectedPhoto.Angle += 90;
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void ToggleFill()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
+            PhotoCopy photo = window.RequireSelectedPhoto();
             photo.Fill = !photo.Fill;
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void MoveUp()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
-            FrameCell? cell = qg.layoutSurface.Selected;
+            PhotoCopy photo = window.RequireSelectedPhoto();
+            FrameCell? cell = window.layoutSurface.Selected;
             photo.OffsetY -= 1;
-            qg.ClampPhotoOffset(cell, photo);
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.ClampPhotoOffset(cell, photo);
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void MoveLeft()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
-            FrameCell? cell = qg.layoutSurface.Selected;
+            PhotoCopy photo = window.RequireSelectedPhoto();
+            FrameCell? cell = window.layoutSurface.Selected;
             photo.OffsetX -= 1;
-            qg.ClampPhotoOffset(cell, photo);
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.ClampPhotoOffset(cell, photo);
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void ResetOffset()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
+            PhotoCopy photo = window.RequireSelectedPhoto();
             photo.OffsetX = 0;
             photo.OffsetY = 0;
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void MoveRight()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
-            FrameCell? cell = qg.layoutSurface.Selected;
+            PhotoCopy photo = window.RequireSelectedPhoto();
+            FrameCell? cell = window.layoutSurface.Selected;
             photo.OffsetX += 1;
-            qg.ClampPhotoOffset(cell, photo);
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.ClampPhotoOffset(cell, photo);
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void MoveDown()
         {
-            PhotoCopy photo = qg.RequireSelectedPhoto();
-            FrameCell? cell = qg.layoutSurface.Selected;
+            PhotoCopy photo = window.RequireSelectedPhoto();
+            FrameCell? cell = window.layoutSurface.Selected;
             photo.OffsetY += 1;
-            qg.ClampPhotoOffset(cell, photo);
-            qg.layoutSurface.InvalidateVisual();
-            qg.UpdatePhotoFields();
+            window.ClampPhotoOffset(cell, photo);
+            window.layoutSurface.InvalidateVisual();
+            window.UpdatePhotoFields();
         }
 
         internal void SetRotateMode(bool all)
@@ -117,13 +117,13 @@ public sealed partial class MainWindow
 
         internal void RestoreLayoutView(object sender, RoutedEventArgs e)
         {
-            if (qg.layoutAutoFit)
+            if (window.layoutAutoFit)
             {
-                qg.FitLayoutSheet();
+                window.FitLayoutSheet();
                 return;
             }
-            qg.layoutHost.ScrollToHorizontalOffset(horizontalOffset);
-            qg.layoutHost.ScrollToVerticalOffset(verticalOffset);
+            window.layoutHost.ScrollToHorizontalOffset(horizontalOffset);
+            window.layoutHost.ScrollToVerticalOffset(verticalOffset);
         }
     }
 

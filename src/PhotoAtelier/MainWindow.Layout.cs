@@ -13,9 +13,7 @@ public sealed partial class MainWindow : Window
     private void ShowLayout()
     {
         if (!CheckFeatureAccess()) return;
-        var horizontalOffset = layoutHost?.HorizontalOffset ?? 0d;
-        var verticalOffset = layoutHost?.VerticalOffset ?? 0d;
-        var view = new an { qg = this, horizontalOffset = horizontalOffset, verticalOffset = verticalOffset };
+        var view = new LayoutView { window = this, horizontalOffset = layoutHost?.HorizontalOffset ?? 0d, verticalOffset = layoutHost?.VerticalOffset ?? 0d };
         LeaveColorScreen();
         SetWorkspaceHeader("Макет");
         var root = ScreenWithBottomButton("Фотография", out var settings, out var preview, "Печатать…", PrintAsync, 248,
@@ -56,10 +54,10 @@ public sealed partial class MainWindow : Window
         UiMotion.SmoothScroll(framesScroll, horizontal: false);
         ListReorder.Enable<FrameTemplate>(framesScroll, MoveFrameTemplate);
         Grid.SetRow(framesScroll, 3); left.Children.Add(framesScroll);
-        var createFrame = Button("Действия", ShowFrameActionsMenu);
-        frameActionsButton = createFrame;
-        createFrame.Margin = new(8, 8, 8, 10);
-        Grid.SetRow(createFrame, 4); left.Children.Add(createFrame);
+        var frameActions = Button("Действия", ShowFrameActionsMenu);
+        frameActionsButton = frameActions;
+        frameActions.Margin = new(8, 8, 8, 10);
+        Grid.SetRow(frameActions, 4); left.Children.Add(frameActions);
         var back = Button("← Назад", ShowPhotos); back.Margin = new(10, 4, 10, 10);
         Grid.SetRow(back, 5); left.Children.Add(back);
         left.Children.Clear();
@@ -82,8 +80,8 @@ public sealed partial class MainWindow : Window
         left.Children.Add(sheetList);
         Grid.SetRow(framesScroll, 1);
         left.Children.Add(framesScroll);
-        Grid.SetRow(createFrame, 2);
-        left.Children.Add(createFrame);
+        Grid.SetRow(frameActions, 2);
+        left.Children.Add(frameActions);
         ShowFrameLibrary(showFrameLibrary);
         var leftPanel = AppTheme.Surface(left); leftPanel.Margin = new(0, 0, 12, 0); screen.Children.Add(leftPanel);
 
@@ -167,39 +165,39 @@ public sealed partial class MainWindow : Window
         settings.Children.Add(turn90Modes);
         settings.Children.Add(Button("Вписать / заполнить", view.ToggleFill));
 
-        var rotatePad = new Grid { Margin = new(0, 12, 0, 12), HorizontalAlignment = HorizontalAlignment.Center };
-        rotatePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        rotatePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        rotatePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        rotatePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        var rotMin = Button("▲", view.MoveUp);
-        rotMin.Width = 40; rotMin.Height = 40; rotMin.Margin = new(0, 0, 4, 0);
-        Grid.SetRow(rotMin, 0); Grid.SetColumn(rotMin, 1); rotatePad.Children.Add(rotMin);
-        var rot90Min = Button("◄", view.MoveLeft);
-        rot90Min.Width = 40; rot90Min.Height = 40; rot90Min.Margin = new(0, 4, 4, 4);
-        Grid.SetRow(rot90Min, 1); Grid.SetColumn(rot90Min, 0); rotatePad.Children.Add(rot90Min);
-        var rotReset = Button("⊙", view.ResetOffset);
-        rotReset.Width = 40; rotReset.Height = 40; rotReset.Margin = new(0, 4, 4, 4);
-        Grid.SetRow(rotReset, 1); Grid.SetColumn(rotReset, 1); rotatePad.Children.Add(rotReset);
-        var rot90Plus = Button("►", view.MoveRight);
-        rot90Plus.Width = 40; rot90Plus.Height = 40; rot90Plus.Margin = new(0, 4, 0, 4);
-        Grid.SetRow(rot90Plus, 1); Grid.SetColumn(rot90Plus, 2); rotatePad.Children.Add(rot90Plus);
-        var rotPlus = Button("▼", view.MoveDown);
-        rotPlus.Width = 40; rotPlus.Height = 40; rotPlus.Margin = new(0, 0, 4, 0);
-        Grid.SetRow(rotPlus, 2); Grid.SetColumn(rotPlus, 1); rotatePad.Children.Add(rotPlus);
-        int angleIndex = settings.Children.Count - 2;
-        rotatePad.Children.Clear();
-        var rotate = new UniformGrid { Rows = 1, Columns = 5, Margin = new(0, 8, 0, 8) };
-        foreach (var button in new[] { rot90Min, rotMin, rotReset, rotPlus, rot90Plus })
+        var movePad = new Grid { Margin = new(0, 12, 0, 12), HorizontalAlignment = HorizontalAlignment.Center };
+        movePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        movePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        movePad.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        movePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        movePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        movePad.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        var moveUp = Button("▲", view.MoveUp);
+        moveUp.Width = 40; moveUp.Height = 40; moveUp.Margin = new(0, 0, 4, 0);
+        Grid.SetRow(moveUp, 0); Grid.SetColumn(moveUp, 1); movePad.Children.Add(moveUp);
+        var moveLeft = Button("◄", view.MoveLeft);
+        moveLeft.Width = 40; moveLeft.Height = 40; moveLeft.Margin = new(0, 4, 4, 4);
+        Grid.SetRow(moveLeft, 1); Grid.SetColumn(moveLeft, 0); movePad.Children.Add(moveLeft);
+        var center = Button("⊙", view.ResetOffset);
+        center.Width = 40; center.Height = 40; center.Margin = new(0, 4, 4, 4);
+        Grid.SetRow(center, 1); Grid.SetColumn(center, 1); movePad.Children.Add(center);
+        var moveRight = Button("►", view.MoveRight);
+        moveRight.Width = 40; moveRight.Height = 40; moveRight.Margin = new(0, 4, 0, 4);
+        Grid.SetRow(moveRight, 1); Grid.SetColumn(moveRight, 2); movePad.Children.Add(moveRight);
+        var moveDown = Button("▼", view.MoveDown);
+        moveDown.Width = 40; moveDown.Height = 40; moveDown.Margin = new(0, 0, 4, 0);
+        Grid.SetRow(moveDown, 2); Grid.SetColumn(moveDown, 1); movePad.Children.Add(moveDown);
+        int moveIndex = settings.Children.Count - 2;
+        movePad.Children.Clear();
+        var moveButtons = new UniformGrid { Rows = 1, Columns = 5, Margin = new(0, 8, 0, 8) };
+        foreach (var button in new[] { moveLeft, moveUp, center, moveDown, moveRight })
         {
             button.Width = double.NaN;
             button.Height = 34;
             button.Margin = new(2, 0, 2, 0);
-            rotate.Children.Add(button);
+            moveButtons.Children.Add(button);
         }
-        settings.Children.Insert(angleIndex, rotate);
+        settings.Children.Insert(moveIndex, moveButtons);
 
         AddField(settings, "Угол, °", photoAngle);
         Detach(photoAngleSlider); settings.Children.Add(photoAngleSlider);
