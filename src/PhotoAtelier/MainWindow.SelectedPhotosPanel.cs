@@ -10,7 +10,7 @@ namespace PhotoAtelier;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class bf
+    private sealed class SelectedPhotosPanel
     {
         public bool catalog;
         public MainWindow window = null!;
@@ -45,7 +45,7 @@ public sealed partial class MainWindow
 
             foreach (KeyValuePair<PhotoItem, PhotoCopy> entry in panelEntries.ToList())
             {
-                bg card = new() { tq = this, source = entry.Key };
+                SelectedPhotoCard card = new() { panel = this, source = entry.Key };
                 int count = catalog ? card.source.Copies : placed.TryGetValue(card.source, out List<PhotoCopy>? list) ? list.Count : 0;
 
                 StackPanel content = new();
@@ -84,8 +84,8 @@ public sealed partial class MainWindow
                 };
                 Grid.SetColumn(countText, 1);
                 counter.Children.Add(countText);
-                Button minus = window.Button("−", card.tt);
-                Button plus = window.Button("+", card.tu);
+                Button minus = window.Button("−", card.RemoveCopy);
+                Button plus = window.Button("+", card.AddCopy);
                 minus.IsEnabled = count > 0;
                 minus.MinHeight = plus.MinHeight = 26;
                 minus.Padding = plus.Padding = new Thickness(0, 3, 0, 3);
@@ -149,13 +149,13 @@ public sealed partial class MainWindow
             !window.photos.Contains(photo) || catalog && !photo.IsInCatalogSelection;
     }
 
-    private sealed class bg
+    private sealed class SelectedPhotoCard
     {
-        public bf tq = null!;
+        public SelectedPhotosPanel panel = null!;
         public PhotoItem source = null!;
 
-        internal void tt() => tq.AdjustSelectedCopies(source, -1);
+        internal void RemoveCopy() => panel.AdjustSelectedCopies(source, -1);
 
-        internal void tu() => tq.AdjustSelectedCopies(source, 1);
+        internal void AddCopy() => panel.AdjustSelectedCopies(source, 1);
     }
 }

@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
 
     private Border CreateSelectedPhotosPanel(bool catalog = false)
     {
-        bf state = new() { catalog = catalog, window = this };
+        SelectedPhotosPanel state = new() { catalog = catalog, window = this };
         state.expanded = catalog ? catalogSelectedPhotosExpanded : selectedPhotosExpanded;
         state.panelEntries = catalog ? catalogPhotoEntries : layoutPhotoEntries;
         state.panelTransition = false;
