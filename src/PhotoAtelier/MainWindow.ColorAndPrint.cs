@@ -439,15 +439,15 @@ public sealed partial class MainWindow : Window
                 if (cell.Photo is not null && !printable.Contains(PhotoEngine.FrameRect(cell.GetPlacement())))
                     throw new InvalidOperationException($"Лист {sheets.IndexOf(enabled[pageIndex]) + 1}: " +
                         "фотография выходит за печатную область.\n\n" +
-                        $"Область: {area.ExtentWidth / (96 / 25.4):0.0} × " +
-                        $"{area.ExtentHeight / (96 / 25.4):0.0} мм.\n" +
-                        $"Отступ: {area.OriginWidth / (96 / 25.4):0.0}, " +
-                        $"{area.OriginHeight / (96 / 25.4):0.0} мм.");
+                        $"Область: {area.ExtentWidth / PhotoEngine.DipPerMm:0.0} × " +
+                        $"{area.ExtentHeight / PhotoEngine.DipPerMm:0.0} мм.\n" +
+                        $"Отступ: {area.OriginWidth / PhotoEngine.DipPerMm:0.0}, " +
+                        $"{area.OriginHeight / PhotoEngine.DipPerMm:0.0} мм.");
 
         bool isPdf = queue.Name.Contains("PDF", StringComparison.OrdinalIgnoreCase);
         dialog.PrintTicket = validated;
         int submitted = 0;
-        string orderId = DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        string orderId = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
         for (int index = 0; index < enabled.Count; index++)
         {
             PrintSheet sheet = enabled[index];
@@ -537,8 +537,8 @@ public sealed partial class MainWindow : Window
         }
 
         var pageSize = new Size(
-            sheet.SizeMm.Width * (96 / 25.4),
-            sheet.SizeMm.Height * (96 / 25.4));
+            sheet.SizeMm.Width * PhotoEngine.DipPerMm,
+            sheet.SizeMm.Height * PhotoEngine.DipPerMm);
         var preparedSheet = new PreparedSheet(
             pageSize,
             images);
@@ -583,8 +583,8 @@ public sealed partial class MainWindow : Window
     private static bool IsA4(PageMediaSize? media) =>
         (media?.PageMediaSizeName == PageMediaSizeName.ISOA4) ||
         (media?.Width is double w && media.Height is double h &&
-         Math.Abs(Math.Min(w, h) / (96 / 25.4) - 210) < 1 &&
-         Math.Abs(Math.Max(w, h) / (96 / 25.4) - 297) < 1);
+         Math.Abs(Math.Min(w, h) / PhotoEngine.DipPerMm - 210) < 1 &&
+         Math.Abs(Math.Max(w, h) / PhotoEngine.DipPerMm - 297) < 1);
 
     private static string GetQueueInfo(PrintQueue queue)
     {
@@ -643,7 +643,7 @@ public sealed partial class MainWindow : Window
     }
 
     private static bool TryNumber(string text, out double number) =>
-        double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) &&
+        double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out number) &&
         double.IsFinite(number);
 
     private static double Number(TextBox input)

@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
             license.Dispose();
         };
 
-        Title = "FrameKit";
+        Title = AppName;
         WindowState = WindowState.Maximized;
         Width = 1280;
         Height = 720;
@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window
 
     private static TextBlock BrandLabel(double width) => new()
     {
-        Text = "FrameKit",
+        Text = AppName,
         FontSize = 23,
         FontWeight = FontWeights.Bold,
         Foreground = AppTheme.TextPrimary,
