@@ -32,18 +32,6 @@ public sealed partial class MainWindow : Window
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var viewerHost = new Grid();
-        Image image = null!;
-        Button closeViewer = null!;
-        Button deleteViewer = null!;
-        Button minusButton = null!;
-        Button plusButton = null!;
-        TextBlock countText = null!;
-        TextBlock fileNameText = null!;
-        Border counterBadge = null!;
-        Button leftNav = null!;
-        Button rightNav = null!;
-        Window viewer = null!;
-        ScaleTransform scaleTransform = null!;
         bool isDragging = false;
         Point? dragStart = default;
         Point? scrollStart = default;
@@ -62,7 +50,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Stretch
         };
 
-        image = new Image();
+        var image = new Image();
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.Fant);
 
         double zoom = 1.0;
@@ -102,11 +90,11 @@ public sealed partial class MainWindow : Window
         headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(200) });
         headerGrid.ColumnDefinitions.Add(new ColumnDefinition());
         headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(200) });
-        closeViewer = new Button { Content = "← Назад", Height = 38, Margin = new Thickness(0) };
+        var closeViewer = new Button { Content = "← Назад", Height = 38, Margin = new Thickness(0) };
         LucideIcons.Apply(closeViewer);
         headerGrid.Children.Add(closeViewer);
         
-        fileNameText = new TextBlock
+        var fileNameText = new TextBlock
         {
             FontSize = 16,
             FontWeight = FontWeights.SemiBold,
@@ -115,7 +103,7 @@ public sealed partial class MainWindow : Window
             TextAlignment = TextAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        counterBadge = new Border
+        var counterBadge = new Border
         {
             Background = AppTheme.RaisedBackground,
             CornerRadius = new CornerRadius(4),
@@ -129,7 +117,7 @@ public sealed partial class MainWindow : Window
             }
         };
    
-        deleteViewer = new Button 
+        var deleteViewer = new Button 
         { 
             Content = "Штамп", 
             Height = 36, 
@@ -169,7 +157,7 @@ public sealed partial class MainWindow : Window
         bottomGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         bottomGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         
-        leftNav = new Button { Content = "← Предыдущая", Height = 44, MinWidth = 120, Padding = new Thickness(20, 0, 20, 0), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0) };
+        var leftNav = new Button { Content = "← Предыдущая", Height = 44, MinWidth = 120, Padding = new Thickness(20, 0, 20, 0), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0) };
         LucideIcons.Apply(leftNav);
         leftNav.Width = 180;
         leftNav.HorizontalAlignment = HorizontalAlignment.Left;
@@ -184,9 +172,9 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         
-        minusButton = new Button { Content = "−", Width = 44, Height = 44, FontSize = 22, Padding = new Thickness(0), Margin = new Thickness(0, 0, 12, 0) };
+        var minusButton = new Button { Content = "−", Width = 44, Height = 44, FontSize = 22, Padding = new Thickness(0), Margin = new Thickness(0, 0, 12, 0) };
         LucideIcons.Apply(minusButton);
-        countText = new TextBlock
+        var countText = new TextBlock
         {
             FontSize = 20,
             FontWeight = FontWeights.SemiBold,
@@ -203,7 +191,7 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 0),
             Child = countText
         };
-        plusButton = new Button { Content = "+", Width = 44, Height = 44, FontSize = 22, Padding = new Thickness(0), Margin = new Thickness(12, 0, 0, 0) };
+        var plusButton = new Button { Content = "+", Width = 44, Height = 44, FontSize = 22, Padding = new Thickness(0), Margin = new Thickness(12, 0, 0, 0) };
         LucideIcons.Apply(plusButton);
 
         scaleControlPanel.Children.Add(minusButton);
@@ -212,7 +200,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(scaleControlPanel, 1);
         bottomGrid.Children.Add(scaleControlPanel);
         
-        rightNav = new Button { Content = "Следующая →", Height = 44, MinWidth = 120, Padding = new Thickness(20, 0, 20, 0), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 10, 0) };
+        var rightNav = new Button { Content = "Следующая →", Height = 44, MinWidth = 120, Padding = new Thickness(20, 0, 20, 0), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 10, 0) };
         LucideIcons.Apply(rightNav);
         rightNav.Width = 180;
         rightNav.HorizontalAlignment = HorizontalAlignment.Right;
@@ -223,8 +211,6 @@ public sealed partial class MainWindow : Window
         bottomBar.Child = bottomGrid;
         Grid.SetRow(bottomBar, 2);
         grid.Children.Add(bottomBar);
-
-        scaleTransform = null!;
 
         void LoadIndex(int next)
         {
@@ -246,9 +232,7 @@ public sealed partial class MainWindow : Window
             };
         }
 
-        dragStart = default;
-        scrollStart = default;
-        viewer = new Window
+        var viewer = new Window
         {
             Owner = this,
             WindowState = WindowState.Maximized,
@@ -329,8 +313,6 @@ public sealed partial class MainWindow : Window
                 e.Handled = true;
             }
         };
-
-        isDragging = false;
 
         scrollViewer.MouseDown += (_, e) =>
         {
