@@ -241,12 +241,12 @@ public class CloneStampEditor : Window
 
         root.Children.Add(scrollViewer);
 
-        imageGrid.MouseMove += ViewBox_MouseMove;
-        imageGrid.MouseLeftButtonDown += ViewBox_MouseLeftButtonDown;
-        imageGrid.MouseLeftButtonUp += ViewBox_MouseLeftButtonUp;
-        imageGrid.PreviewMouseWheel += ViewBox_MouseWheel;
-        imageGrid.MouseDown += ViewBox_MouseDown;
-        imageGrid.MouseUp += ViewBox_MouseUp;
+        imageGrid.MouseMove += ImageGrid_MouseMove;
+        imageGrid.MouseLeftButtonDown += ImageGrid_MouseLeftButtonDown;
+        imageGrid.MouseLeftButtonUp += ImageGrid_MouseLeftButtonUp;
+        imageGrid.PreviewMouseWheel += ImageGrid_MouseWheel;
+        imageGrid.MouseDown += ImageGrid_MouseDown;
+        imageGrid.MouseUp += ImageGrid_MouseUp;
         imageGrid.MouseLeave += (_, _) =>
         {
             brushCursor.Visibility = Visibility.Collapsed;
@@ -345,7 +345,7 @@ public class CloneStampEditor : Window
         hardnessLabel.Text = $"Жёсткость: {(int)e.NewValue}%";
     }
 
-    private void ViewBox_MouseMove(object sender, MouseEventArgs e)
+    private void ImageGrid_MouseMove(object sender, MouseEventArgs e)
     {
         if (tool.WorkingImage == null)
         {
@@ -432,7 +432,7 @@ public class CloneStampEditor : Window
         }
     }
 
-    private void ViewBox_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    private void ImageGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (!canEdit())
         {
@@ -469,14 +469,14 @@ public class CloneStampEditor : Window
         }
     }
 
-    private void ViewBox_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    private void ImageGrid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (isStamping) Mouse.Capture(null);
         isStamping = false;
         e.Handled = true;
     }
 
-    private void ViewBox_MouseWheel(object sender, MouseWheelEventArgs e)
+    private void ImageGrid_MouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
         {
@@ -506,7 +506,7 @@ public class CloneStampEditor : Window
         e.Handled = true;
     }
 
-    private void ViewBox_MouseDown(object sender, MouseButtonEventArgs e)
+    private void ImageGrid_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (e.ChangedButton == MouseButton.Middle)
         {
@@ -518,7 +518,7 @@ public class CloneStampEditor : Window
         }
     }
 
-    private void ViewBox_MouseUp(object sender, MouseButtonEventArgs e)
+    private void ImageGrid_MouseUp(object sender, MouseButtonEventArgs e)
     {
         if (e.ChangedButton == MouseButton.Middle && isPanning)
         {

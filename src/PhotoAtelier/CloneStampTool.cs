@@ -193,7 +193,7 @@ namespace PhotoAtelier
             
             // Precompute values once
             int half = (int)(BrushSize / 2);
-            int S = (int)BrushSize;
+            int size = (int)BrushSize;
 
             int sx = (int)(source.X - half);
             int sy = (int)(source.Y - half);
@@ -205,14 +205,11 @@ namespace PhotoAtelier
             int imgH = WorkingImage.PixelHeight;
 
             // Clip
-            int srcOffY = 0, srcOffX = 0;
-            int dstOffY = 0, dstOffX = 0;
+            int offX = Math.Max(0, Math.Max(-sx, -tx)); sx += offX; tx += offX;
+            int offY = Math.Max(0, Math.Max(-sy, -ty)); sy += offY; ty += offY;
 
-            srcOffX = dstOffX = Math.Max(0, Math.Max(-sx, -tx)); sx += srcOffX; tx += srcOffX;
-            srcOffY = dstOffY = Math.Max(0, Math.Max(-sy, -ty)); sy += srcOffY; ty += srcOffY;
-
-            int maxCopyW = Math.Min(S - dstOffX, S - srcOffX);
-            int maxCopyH = Math.Min(S - dstOffY, S - srcOffY);
+            int maxCopyW = size - offX;
+            int maxCopyH = size - offY;
 
             maxCopyW = Math.Min(maxCopyW, imgW - sx);
             maxCopyW = Math.Min(maxCopyW, imgW - tx);
@@ -222,7 +219,7 @@ namespace PhotoAtelier
             if (maxCopyW <= 0 || maxCopyH <= 0)
                 return;
 
-            var mask = CreateCircularMask(S, Hardness);
+            var mask = CreateCircularMask(size, Hardness);
 
             WorkingImage.Lock();
             try
@@ -234,12 +231,12 @@ namespace PhotoAtelier
                 for (int y = 0; y < maxCopyH; y++)
                     for (int x = 0; x < maxCopyW; x++)
                     {
-                        int maskX = x + srcOffX;
-                        int maskY = y + srcOffY;
+                        int maskX = x + offX;
+                        int maskY = y + offY;
 
-                        if (maskX < S && maskY < S)
+                        if (maskX < size && maskY < size)
                         {
-                            byte maskAlpha = mask[maskY * S + maskX];
+                            byte maskAlpha = mask[maskY * size + maskX];
                             if (maskAlpha > 0)
                             {
                                 int fx = sx + x;
