@@ -77,12 +77,12 @@ namespace PhotoAtelier
             // «Далее»: текст слева, иконка справа
             if (title == "Далее →")
             {
-                var grid = new System.Windows.Controls.Grid();
-                grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-                grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+                var grid = new Grid();
+                grid.ColumnDefinitions.Add(new ColumnDefinition());
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 grid.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
                 var icon = new LucideIcon(glyph, 16);
-                System.Windows.Controls.Grid.SetColumn(icon, 1);
+                Grid.SetColumn(icon, 1);
                 grid.Children.Add(icon);
                 button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                 button.Content = grid;
@@ -91,9 +91,9 @@ namespace PhotoAtelier
                 return;
             }
 
-            var sp = new System.Windows.Controls.StackPanel
+            var sp = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Orientation = Orientation.Horizontal,
                 VerticalAlignment = VerticalAlignment.Center
             };
             sp.Children.Add(new LucideIcon(glyph, 16));

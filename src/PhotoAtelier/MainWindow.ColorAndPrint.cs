@@ -406,8 +406,8 @@ public sealed partial class MainWindow : Window
         if (enabled.Any(sheet => !SheetSurface.FitsPaper(sheet) || SheetSurface.HasOverlaps(sheet.Cells))) throw new InvalidOperationException("Есть пересечения ячеек или выход за А4.");
         if (enabled.SelectMany(sheet => sheet.Cells).Where(cell => cell.Photo is not null).Select(cell => cell.Photo!.Source.Path).FirstOrDefault(path => !File.Exists(path)) is string missingPhoto)
             throw new FileNotFoundException("Не найден исходный JPG:\n" + missingPhoto, missingPhoto);
-        var orientation = enabled[0].Landscape;
-        if (enabled.Any(s => s.Landscape != orientation)) throw new InvalidOperationException("Все листы должны иметь одну ориентацию.");
+        var landscape = enabled[0].Landscape;
+        if (enabled.Any(s => s.Landscape != landscape)) throw new InvalidOperationException("Все листы должны иметь одну ориентацию.");
 
         var dialog = new PrintDialog { UserPageRangeEnabled = false, SelectedPagesEnabled = false, CurrentPageEnabled = false };
         using var server = new PrintServer();
@@ -416,7 +416,7 @@ public sealed partial class MainWindow : Window
         if (savedPrintTicket is not null) dialog.PrintTicket = savedPrintTicket.Clone();
         var ticket = dialog.PrintTicket ?? new PrintTicket();
         ticket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA4);
-        ticket.PageOrientation = orientation ? PageOrientation.Landscape : PageOrientation.Portrait;
+        ticket.PageOrientation = landscape ? PageOrientation.Landscape : PageOrientation.Portrait;
         ticket.PageScalingFactor = 100;
         ticket.CopyCount = 1;
         dialog.PrintTicket = ticket;
@@ -428,7 +428,7 @@ public sealed partial class MainWindow : Window
         var final = dialog.PrintTicket ?? throw new InvalidOperationException("Драйвер не вернул настройки печати.");
         var validation = queue.MergeAndValidatePrintTicket(queue.DefaultPrintTicket, final);
         var validated = validation.ValidatedPrintTicket;
-        if (validated.PageOrientation != (orientation ? PageOrientation.Landscape : PageOrientation.Portrait)) throw new InvalidOperationException("Ориентация драйвера не совпадает с макетом.");
+        if (validated.PageOrientation != (landscape ? PageOrientation.Landscape : PageOrientation.Portrait)) throw new InvalidOperationException("Ориентация драйвера не совпадает с макетом.");
         if (validated.PageScalingFactor is { } scale && scale != 100) throw new InvalidOperationException("Установи масштаб 100%, без подгонки.");
         if (validated.CopyCount is { } copies && copies != 1) throw new InvalidOperationException("Установи в драйвере одну копию. Экземпляры уже учтены в заказе.");
         if (!IsA4(validated.PageMediaSize)) throw new InvalidOperationException("Выбери бумагу А4.");

@@ -493,7 +493,7 @@ public sealed partial class MainWindow : Window
         topBar.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         topBar.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         var photosButton = Button("Фотографии", ShowPhotos);
-        var layoutButton = AsyncButton("Макет", BeginLayoutExportAsync);
+        var layoutButton = AsyncButton("Макет", OpenLayoutAsync);
         layoutButton.ToolTip = "Разложить выбранные фотографии по листам";
         foreach (var button in new[] { photosButton, layoutButton })
         {

@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                 Margin = new Thickness(0, 0, 0, 16)
             };
             panel.Children.Add(textBox);
-            var buttonRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            var buttonRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             var cancel = Button("Отмена", () => dialog.Close());
             cancel.Margin = new Thickness(0, 0, 8, 0);
             cancel.MinWidth = 80;
@@ -456,8 +456,8 @@ public sealed partial class MainWindow : Window
     private static ControlTemplate CreatePlainListBoxItemTemplate()
     {
         var template = new ControlTemplate(typeof(ListBoxItem));
-        var presenter = new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-        presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Stretch);
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Stretch);
         template.VisualTree = presenter;
         return template;
     }
@@ -494,12 +494,12 @@ public sealed partial class MainWindow : Window
     private Border CreatePhotoTile(PhotoItem photo)
     {
         var stackPanel = new StackPanel();
-        var image = new System.Windows.Controls.Image
+        var image = new Image
         {
             Source = photo.CatalogThumbnail,
             Height = 144,
             Stretch = Stretch.Uniform,
-            Cursor = System.Windows.Input.Cursors.Hand
+            Cursor = Cursors.Hand
         };
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
         image.MouseDown += (_, args) =>
@@ -532,7 +532,7 @@ public sealed partial class MainWindow : Window
             FontSize = 16,
             FontWeight = FontWeights.Medium,
             Foreground = AppTheme.TextPrimary,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
         var controls = new Grid();
@@ -559,7 +559,7 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(4),
             CornerRadius = new CornerRadius(18),
             BorderThickness = new Thickness(1),
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Tag = photo
         };
         border.MouseDown += (_, args) =>
@@ -655,7 +655,7 @@ public sealed partial class MainWindow : Window
         photoNextButton.ToolTip = copies > 0 ? $"К макету · Экземпляров: {copies}" : "Выберите хотя бы одно фото";
     }
 
-    private async Task BeginLayoutExportAsync()
+    private async Task OpenLayoutAsync()
     {
         await EnsureSelectedPreviewsAsync();
         BuildSheets();
@@ -689,7 +689,7 @@ public sealed partial class MainWindow : Window
         photo.FullPreviewLoaded = true;
     }
 
-    private async void LoadPreview(System.Windows.Controls.Image image, PhotoItem photo)
+    private async void LoadPreview(Image image, PhotoItem photo)
     {
         image.Tag = photo;
         if (!photo.FullPreviewLoaded)

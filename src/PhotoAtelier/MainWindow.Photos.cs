@@ -64,7 +64,7 @@ public sealed partial class MainWindow
                 return;
             }
 
-            await BeginLayoutExportAsync();
+            await OpenLayoutAsync();
         });
         nextTopButton.Tag = "primary";
         nextTopButton.Width = 140;

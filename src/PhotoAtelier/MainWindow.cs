@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
             cellWidth.Text = Format(cell.Width);
             cellHeight.Text = Format(cell.Height);
             cellDiameter.Text = Format(cell.Width);
-            cellShape.SelectedIndex = cell.IsRound != false ? 1 : 0;
+            cellShape.SelectedIndex = cell.IsRound ? 1 : 0;
             cellX.Text = Format(cell.X);
             cellY.Text = Format(cell.Y);
         };
@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
 
     private void ShowError(string action, Exception ex)
     {
-        string report = $"Дата: {DateTime.Now:yyyy-MM-dd HH:mm:ss}\n" + $"Действие: {action}\n\n" + ex?.ToString() + "\n\n" + DescribePrintError(ex);
+        string report = $"Дата: {DateTime.Now:yyyy-MM-dd HH:mm:ss}\n" + $"Действие: {action}\n\n" + ex.ToString() + "\n\n" + DescribePrintError(ex);
         string path = Path.Combine(Path.GetTempPath(), "PhotoAtelier-error.txt");
         try
         {

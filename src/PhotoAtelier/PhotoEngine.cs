@@ -36,8 +36,7 @@ public static class PhotoEngine
         BitmapSource converted = frame;
         if (frame.ColorContexts is { Count: > 0 })
             converted = new ColorConvertedBitmap(frame, frame.ColorContexts[0], new ColorContext(PixelFormats.Bgra32), PixelFormats.Bgra32);
-        BitmapSource loaded = ApplyExifOrientation(DetachBitmap(converted), orientation);
-        return loaded;
+        return ApplyExifOrientation(DetachBitmap(converted), orientation);
     }
 
     public static BitmapSource LoadThumbnail(string path)
