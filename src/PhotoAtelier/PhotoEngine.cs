@@ -181,7 +181,7 @@ public static class PhotoEngine
 
     public static BitmapSource MakePreview(BitmapSource source)
     {
-        double scale = Math.Min(1, (double)1600 / Math.Max(source.PixelWidth, source.PixelHeight));
+        double scale = Math.Min(1, 1600.0 / Math.Max(source.PixelWidth, source.PixelHeight));
         return scale >= 1 ? DetachBitmap(source) : DetachBitmap(new TransformedBitmap(source, new ScaleTransform(scale, scale)));
     }
 
